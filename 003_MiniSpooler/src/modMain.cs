@@ -1,0 +1,347 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace MiniSpooler
+{
+    internal static class modMain
+    {
+        public struct OVERLAPPED
+        {
+            public IntPtr InternalLow;
+            public IntPtr InternalHigh;
+            public int OffsetHigh;
+            public int OffsetLow;
+            public IntPtr EventHandle;
+        }
+
+        public const int FILE_ATTRIBUTE_NORMAL = 0x80;
+        public const int INVALID_HANDLE_VALUE = -1;
+        public const int GENERIC_WRITE = 0x40000000;
+        public const int CREATE_NEW = 1;
+        public const int CREATE_ALWAYS = 2;
+        public const int OPEN_EXISTING = 3;
+        public const int FILE_SHARE_DELETE = 4;
+        public const int FILE_SHARE_READ = 1;
+        public const int FILE_FLAG_DELETE_ON_CLOSE = 0x4000000;
+        private const int ERROR_FILE_EXISTS = 80;
+        private const int ERROR_ALREADY_EXISTS = 183;
+
+        [DllImport("kernel32.dll", EntryPoint = "CreateFile", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern IntPtr CreateFile([MarshalAs(UnmanagedType.VBByRefStr)] ref string lpFileName, int dwDesiredAccess, int dwShareMode, IntPtr lpSecurityAttributes, int dwCreationDisposition, int dwFlagsAndAttributes, IntPtr hTemplateFile);
+
+        [DllImport("kernel32.dll", EntryPoint = "DeleteFile", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern bool DeleteFile([MarshalAs(UnmanagedType.VBByRefStr)] ref string lpFileName);
+
+        [DllImport("kernel32.dll", EntryPoint = "GetLastError", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern int GetLastError();
+
+        [DllImport("kernel32.dll", EntryPoint = "WriteFile", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern bool WriteFile(IntPtr hFile, byte[] Buffer, int nNumberOfBytesToWrite, ref int lpNumberOfBytesWritten, IntPtr lpOverlapped);
+
+        [DllImport("kernel32.dll", EntryPoint = "CloseHandle", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern bool CloseHandle(IntPtr hFile);
+
+        /// <summary>
+        /// Reads settings from install.ini, then copies standard input into a new, uniquely named
+        /// .tm file. A second copy is written when DoubleRun is on. Any exception is logged and
+        /// then swallowed, so the process exit code is the only failure signal.
+        /// </summary>
+        [STAThread]
+        public static void Main()
+        {
+            string outputPath = null;
+            string iniFile;
+            string section;
+            string key;
+            try
+            {
+                string displayBuffer;
+                // The install folder comes from the PATHINSTALL switch and falls back to the
+                // executable's folder.
+                displayBuffer = Go2PDFCommon.modArguments.CommandSwitch("PATHINSTALL", true);
+                if (string.IsNullOrEmpty(displayBuffer))
+                {
+                    displayBuffer = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+                }
+                iniFile = System.IO.Path.Combine(displayBuffer, "install.ini");
+                section = "customer";
+                key = "AppName";
+                Go2PDFCommon.modDoc2Post.AppName = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+
+                key = "CreationPath";
+                outputPath = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+
+                string safemode;
+                key = "SafeMode";
+                safemode = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+                string checkfreesizestr;
+                long checkfreesizeint;
+                key = "MinFreeSize";
+                checkfreesizestr = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+                // A missing or non-numeric MinFreeSize becomes 100000000, compared in bytes
+                // against AvailableFreeSpace.
+                if (!long.TryParse(checkfreesizestr, out checkfreesizeint))
+                {
+                    checkfreesizeint = 100000000;
+                }
+
+                string checkdoublerun;
+                key = "DoubleRun";
+                checkdoublerun = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+                string outputPathAux;
+                outputPathAux = null;
+                // DoubleRun accepts "true" or "yes" in any case, or exactly "1". Any other value
+                // leaves the auxiliary path null, so no second copy is made.
+                if (string.Compare(checkdoublerun, "true", StringComparison.InvariantCultureIgnoreCase) == 0 | string.Compare(checkdoublerun, "1") == 0 | string.Compare(checkdoublerun, "yes", StringComparison.InvariantCultureIgnoreCase) == 0)
+                {
+                    key = "DoubleRunOutputPath";
+                    outputPathAux = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+                }
+
+                if (string.IsNullOrEmpty(outputPath))
+                {
+                    outputPath = Go2PDFCommon.modGeneral.GetGo2PdfTemporaryDirectory();
+                }
+
+                // Safe mode applies only when the output path starts with a letter, so that the
+                // first character can be used as a drive name.
+                if (safemode == "1" & char.IsLetter(outputPath[0]))
+                {
+                    System.IO.DriveInfo checkDriveSize;
+                    checkDriveSize = new System.IO.DriveInfo(outputPath[0].ToString());
+                    // Blocks in 10-second steps with no upper limit until the drive has at least
+                    // the configured free space.
+                    while (checkDriveSize.AvailableFreeSpace < checkfreesizeint)
+                    {
+                        System.Threading.Thread.Sleep(10000);
+                    }
+                }
+
+                string strChk;
+                key = "Binary";
+                strChk = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+                // In binary mode the stream is copied as-is, with no username substitution in the
+                // path.
+                if (strChk.Equals("true", StringComparison.InvariantCultureIgnoreCase) | strChk.Equals("yes", StringComparison.InvariantCultureIgnoreCase) | strChk.Equals("1"))
+                {
+                    byte[] chunk = new byte[8193];
+                    int nbrBytesRead = 0;
+                    int nbrBytesWritten = 0;
+                    bool success = false;
+                    // The timestamp goes down to microseconds. GetFileHandle still adds "_"
+                    // suffixes if the name is already taken.
+                    string fileName = "outfile_" + DateTime.Now.ToString("yyyyMMddHHmmss_ffffff") + ".tm";
+                    outputPath = System.IO.Path.Combine(outputPath, fileName);
+                    string displayBufferAux;
+                    displayBufferAux = null;
+                    // The path is passed by reference, so outputPath ends up holding the name
+                    // actually created. The delete on failure depends on that.
+                    IntPtr outHandle = GetFileHandle(ref outputPath);
+                    IntPtr outputAuxHandle = IntPtr.Zero;
+                    if (!string.IsNullOrEmpty(outputPathAux))
+                    {
+                        displayBufferAux = System.IO.Path.Combine(outputPathAux, fileName);
+                        outputAuxHandle = GetFileHandle(ref displayBufferAux);
+                    }
+                    try
+                    {
+                        nbrBytesRead = Console.OpenStandardInput().Read(chunk, 0, chunk.Length);
+                        while (nbrBytesRead != 0)
+                        {
+                            success = WriteFile(outHandle, chunk, nbrBytesRead, ref nbrBytesWritten, IntPtr.Zero);
+                            // A handle of zero or -1 means no auxiliary file was opened. The
+                            // auxiliary write result is not checked, so only a failed primary
+                            // write ends the copy.
+                            if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                            {
+                                WriteFile(outputAuxHandle, chunk, nbrBytesRead, ref nbrBytesWritten, IntPtr.Zero);
+                            }
+                            if (!success)
+                            {
+                                throw new ApplicationException("write error");
+                            }
+                            nbrBytesRead = Console.OpenStandardInput().Read(chunk, 0, chunk.Length);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // Partial output files are removed before the handles are closed. Because
+                        // the primary handle allows FILE_SHARE_DELETE, the delete can proceed
+                        // while the file is still open.
+                        System.IO.File.Delete(outputPath);
+                        if (!string.IsNullOrEmpty(displayBufferAux))
+                        {
+                            System.IO.File.Delete(displayBufferAux);
+                        }
+                        CloseHandle(outHandle);
+                        if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                        {
+                            CloseHandle(outputAuxHandle);
+                        }
+                        Environment.ExitCode = -1;
+                        // Rethrowing sends the error to the outer handler for logging. ExitCode
+                        // stays -1.
+                        throw;
+                    }
+                    CloseHandle(outHandle);
+                }
+                else
+                {
+                    byte[] chunk = new byte[8193];
+                    // The first chunk is read before any file is created, because the target
+                    // folder may depend on a username found in this data.
+                    int nbrBytesRead = Console.OpenStandardInput().Read(chunk, 0, chunk.Length);
+                    // The whole 8193-byte buffer is decoded, including any bytes past
+                    // nbrBytesRead. Lines are split on the first newline character only, '\r' on
+                    // Windows.
+                    string dummyString = System.Text.Encoding.ASCII.GetString(chunk);
+                    string[] lines = dummyString.Split(Environment.NewLine[0]);
+                    // Substitution happens only when "%username%" appears after the first
+                    // character of the path.
+                    if (outputPath.IndexOf("%username%") > 0)
+                    {
+                        foreach (string line in lines)
+                        {
+                            if (line.IndexOf("%%For: ") >= 0)
+                            {
+                                // The username is the rest of the line after "%%For: ", which ends
+                                // at the next '\r' or at the end of the buffer.
+                                string username = line.Substring(line.IndexOf("%%For: ") + "%%For: ".Length);
+                                // Rejecting invalid file-name characters keeps path separators out
+                                // of the username, so the substituted folder stays a single path
+                                // segment.
+                                if (!IsValidUserFolderName(username))
+                                {
+                                    throw new ApplicationException("invalid user name");
+                                }
+                                // Only the first line containing "%%For: " is used. If no such
+                                // line exists, the placeholder stays in the path literally.
+                                outputPath = outputPath.Replace("%username%", username);
+                                if (System.IO.Directory.Exists(outputPath))
+                                {
+                                    break;
+                                }
+                                System.IO.Directory.CreateDirectory(outputPath);
+                                break;
+                            }
+                        }
+                    }
+                    int nbrBytesWritten = 0;
+                    string fileName = "outfile_" + DateTime.Now.ToString("yyyyMMddHHmmss_ffffff") + ".tm";
+                    string fileaux;
+                    fileaux = null;
+                    outputPath = System.IO.Path.Combine(outputPath, fileName);
+                    IntPtr outHandle = GetFileHandle(ref outputPath);
+                    IntPtr outputAuxHandle = IntPtr.Zero;
+                    if (!string.IsNullOrEmpty(outputPathAux))
+                    {
+                        fileaux = System.IO.Path.Combine(outputPathAux, fileName);
+                        outputAuxHandle = GetFileHandle(ref fileaux);
+                    }
+                    try
+                    {
+                        // do-while, because the first chunk has already been read. It is written
+                        // even when it holds zero bytes.
+                        do
+                        {
+                            bool success = WriteFile(outHandle, chunk, nbrBytesRead, ref nbrBytesWritten, IntPtr.Zero);
+                            if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                            {
+                                WriteFile(outputAuxHandle, chunk, nbrBytesRead, ref nbrBytesWritten, IntPtr.Zero);
+                            }
+                            if (!success)
+                            {
+                                throw new ApplicationException("write error");
+                            }
+                            nbrBytesRead = Console.OpenStandardInput().Read(chunk, 0, chunk.Length);
+                        } while (nbrBytesRead != 0);
+                        CloseHandle(outHandle);
+                    }
+                    catch (Exception)
+                    {
+                        // Unlike binary mode, this path removes only the primary file and leaves
+                        // the auxiliary handle and its file as they are.
+                        System.IO.File.Delete(outputPath);
+                        CloseHandle(outHandle);
+                        Environment.ExitCode = -1;
+                        throw;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // PATHINSTALL is re-read here without the executable-folder fallback used at
+                // startup.
+                iniFile = System.IO.Path.Combine(Go2PDFCommon.modArguments.CommandSwitch("PATHINSTALL", true), "install.ini");
+                section = "customer";
+                key = "LogFilePath";
+                string logFilePath = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+                // Without LogFilePath the log goes to "logs\spooler.log" under the output folder.
+                // By this point outputPath may already include the generated file name.
+                if (string.IsNullOrEmpty(logFilePath))
+                {
+                    string logFolder = System.IO.Path.Combine(outputPath, "logs");
+                    logFilePath = System.IO.Path.Combine(logFolder, "spooler.log");
+                }
+                // When no output path was ever set, nothing is logged.
+                if (!string.IsNullOrEmpty(outputPath))
+                {
+                    try
+                    {
+                        System.IO.FileStream logStream = new System.IO.FileStream(logFilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write);
+                        System.IO.StreamWriter logWriter = new System.IO.StreamWriter(logStream);
+                        // Each entry is a UTC timestamp followed by the full exception text. Any
+                        // failure while logging is ignored.
+                        logWriter.WriteLine(Microsoft.VisualBasic.CompilerServices.Conversions.ToString(DateTime.Now.ToUniversalTime()) + " " + ex.ToString());
+                        logWriter.Close();
+                        logStream.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Rejects names that are empty or made only of spaces and dots, and names containing
+        /// characters invalid in a file name.
+        /// </summary>
+        private static bool IsValidUserFolderName(string name)
+        {
+            if (string.IsNullOrEmpty(name) || name.Trim().Trim('.').Length == 0)
+            {
+                return false;
+            }
+            return name.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) < 0;
+        }
+
+        /// <summary>
+        /// Creates the file with CREATE_NEW so an existing file is never overwritten. On a name
+        /// clash it appends "_" and retries, and it writes the final name back through the
+        /// reference parameter. For example, "outfile_x.tm" can become "outfile_x.tm_".
+        /// </summary>
+        public static IntPtr GetFileHandle(ref string outFilePath)
+        {
+            IntPtr outt;
+            do
+            {
+                // Sharing read and delete lets other processes read the file, and lets this
+                // process delete it, while the handle is still open.
+                outt = CreateFile(ref outFilePath, GENERIC_WRITE, FILE_SHARE_DELETE + FILE_SHARE_READ, IntPtr.Zero, CREATE_NEW, FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
+                if (outt == IntPtr.Zero | outt.ToInt32() == -1)
+                {
+                    int lastError = Marshal.GetLastWin32Error();
+                    // Only "already exists" errors lead to a retry. Any other error is thrown at
+                    // once, so the loop cannot spin on something like a missing folder.
+                    if (lastError != ERROR_FILE_EXISTS && lastError != ERROR_ALREADY_EXISTS)
+                    {
+                        throw new System.ComponentModel.Win32Exception(lastError);
+                    }
+                    outFilePath = outFilePath + "_";
+                }
+            } while (outt == IntPtr.Zero | outt.ToInt32() == -1);
+            return outt;
+        }
+    }
+}
