@@ -270,9 +270,13 @@ namespace MiniSpooler
             }
             catch (Exception ex)
             {
-                // PATHINSTALL is re-read here without the executable-folder fallback used at
-                // startup.
-                iniFile = System.IO.Path.Combine(Go2PDFCommon.modArguments.CommandSwitch("PATHINSTALL", true), "install.ini");
+                // PATHINSTALL is re-read here with the executable-folder fallback used at startup.
+                string pathInstall = Go2PDFCommon.modArguments.CommandSwitch("PATHINSTALL", true);
+                if (string.IsNullOrEmpty(pathInstall))
+                {
+                    pathInstall = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+                }
+                iniFile = System.IO.Path.Combine(pathInstall, "install.ini");
                 section = "customer";
                 key = "LogFilePath";
                 string logFilePath = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);

@@ -109,7 +109,7 @@ namespace Go2PDFCommon
         public void ReadHeader()
         {
             byte[] header = new byte[20];
-            _stream.Read(header, 0, 19);
+            _stream.Read(header, 0, 20);
 
             int computedPassword = 0;
             foreach(char c in _password)
@@ -117,9 +117,9 @@ namespace Go2PDFCommon
                 computedPassword += c;
             }
 
-            int readPassword = int.Parse(Encoding.ASCII.GetString(header, 9, 10));
+            int readPassword = int.Parse(Encoding.ASCII.GetString(header, 10, 10));
             if (computedPassword != readPassword)
-                throw new System.ApplicationException("Licence non valide : " + computedPassword + " " + int.Parse(Encoding.ASCII.GetString(header, 9, 10)));
+                throw new System.ApplicationException("Licence non valide : " + computedPassword + " " + int.Parse(Encoding.ASCII.GetString(header, 10, 10)));
 
             _position = 0;
             _headerWritten = true;
@@ -249,7 +249,7 @@ namespace Go2PDFCommon
         public void ReadHeader()
         {
             byte[] header = new byte[20];
-            _stream.Read(header, 0, 19);
+            _stream.Read(header, 0, 20);
 
             int passwordReceived = 0;
             foreach (byte c in _password)
@@ -257,7 +257,7 @@ namespace Go2PDFCommon
                 passwordReceived += c;
             }
 
-            int passwordExpected = int.Parse(Encoding.ASCII.GetString(header, 9, 10));
+            int passwordExpected = int.Parse(Encoding.ASCII.GetString(header, 10, 10));
 
             if (passwordReceived != passwordExpected)
                 throw new ApplicationException("Licence non valide : " + passwordReceived + " " + passwordExpected);

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace Go2PDFCommon
 {
-    internal static class ModVersionInfo
+    public static partial class ModVersionInfo
 	{
 		// Windows Version Constants
         public enum viWinVersionConstants
@@ -213,19 +213,6 @@ namespace Go2PDFCommon
         public static bool IsTerminalServer()
         {
             return System.Windows.Forms.SystemInformation.TerminalServerSession;
-        }
-
-
-        /// <summary>
-        /// Returns "32" or "64" 
-        /// </summary>
-        /// <returns></returns>
-        public static string GetWindowsArchitecture()
-        {
-            if (Directory.Exists(Path.Combine(Environment.SystemDirectory, "..\\SysWOW64")))
-                return "64";
-            else
-                return "32";
         }
 
 

@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Security;
 namespace Go2PDFCommon
 {
-  public static class ModVersionInfo
+  public static partial class ModVersionInfo
   {
     /// <summary>
     /// Based on pointer size, so this is the bitness of the process, not of the operating system. A

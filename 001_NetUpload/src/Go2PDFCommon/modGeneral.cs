@@ -15,7 +15,7 @@ namespace Go2PDFCommon {
     /// </summary>
     public static string GetTempPath() {
       string path;
-      if (ModVersionInfo.Major > 4)
+      if ((int)ModVersionInfo.Major > 4)
         path = GetMyLocalAppData();
       else
         path = GetMyAppData();
@@ -300,7 +300,7 @@ namespace Go2PDFCommon {
       
       // Windows versions below 6 use "Application Data", later ones "AppData", both under the
       // profile folder.
-      if (ModVersionInfo.Major < 6)
+      if ((int)ModVersionInfo.Major < 6)
         path = System.IO.Path.Combine(path, "Application Data");
       else
         path = System.IO.Path.Combine(path, "AppData");

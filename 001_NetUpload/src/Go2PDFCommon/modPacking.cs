@@ -15,7 +15,7 @@ namespace Go2PDFCommon
             m_pathInstall = pathInstall;
         }
 
-        public string Pack(string[] files)
+        public string Pack(params string[] files)
         {
             if (files == null)
                 throw new ArgumentException("files must not be null");

@@ -25,7 +25,7 @@ namespace Go2PDFCommon
 				int i = fs.Read(buff, 0, 19);
 				if (i == 19)
 				{
-					string temp =Encoding.ASCII.GetString(buff, 2, 7);
+					string temp =Encoding.ASCII.GetString(buff, 2, 8);
 					return (temp == "VELVILIA");
 				}
 				return false;

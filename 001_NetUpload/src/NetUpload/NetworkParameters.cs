@@ -149,8 +149,8 @@ namespace NetUpload
                         // A V2 URL that appears later in the file overrides a WEBSERVICE URL, and
                         // the reverse is also true.
                         if (pair[0] == "URL") m_webServiceUrl = pair[1];
-                        else if (pair[0] == "HTTPSLOGIN") m_webServiceLogin = pair[1];
-                        else if (pair[0] == "HTTPSMDP") m_webServicePassword = pair[1];
+                        else if (pair[0] == "LOGIN") m_webServiceLogin = pair[1];
+                        else if (pair[0] == "PASSWORD") m_webServicePassword = pair[1];
                     }
 
                     // Pairs found before the first section are stored under the empty section

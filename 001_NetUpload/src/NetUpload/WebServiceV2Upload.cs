@@ -60,8 +60,8 @@ namespace NetUpload {
         password = parameters["WEBSERVICE_V2"]["PASSWORD"];
       }
       m_credentialProvider = new AskCredentialProvider(login, password);
-      // True only when both a login and a password are configured.
-      m_interactive = !string.IsNullOrEmpty(login) && !string.IsNullOrEmpty(password);
+      // True when a login or a password is missing, so the user has to be asked.
+      m_interactive = string.IsNullOrEmpty(login) || string.IsNullOrEmpty(password);
 
       m_reprises = parameters.AutoriserReprises;
     }
@@ -131,8 +131,8 @@ namespace NetUpload {
                 if (!chunkState.result) {
                   throw new UploadFailedException(chunkState.errorMessage);
                 }
-                // The value sent is the chunk index (0, 1, 2...), not a byte offset.
-                lastTransferedByteCpt++;
+                // The position sent is the number of bytes already sent.
+                lastTransferedByteCpt += chunk.Length;
               }
               #endregion
 
