@@ -901,7 +901,7 @@ namespace ResidentSpooler
                     data.options.CountryCode = "FR";
                 xwd.WriteAttributeString("CountryCode", data.options.CountryCode);
                 xwd.WriteAttributeString("LatestDate", data.options.LatestDate.HasValue ? data.options.LatestDate.Value.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture) : string.Empty);
-                xwd.WriteAttributeString("ShortestDate", data.options.LatestDate.HasValue ? data.options.LatestDate.Value.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture) : string.Empty);
+                xwd.WriteAttributeString("ShortestDate", data.options.ShortestDate.HasValue ? data.options.ShortestDate.Value.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture) : string.Empty);
                 xwd.WriteAttributeString("Filler1", data.options.Filler1);
                 xwd.WriteAttributeString("Filler2", data.options.Filler2);
                 xwd.WriteAttributeString("Filler3", data.options.Filler3);

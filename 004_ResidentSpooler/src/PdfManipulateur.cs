@@ -127,6 +127,8 @@ namespace ResidentSpooler
             int nbPages;
 
             PdfReader reader = new PdfReader(documentPath);
+            // Counted before the stamper inserts pages, which it adds to the reader's count.
+            int pagesBefore = reader.NumberOfPages;
             try
             {
                 // The stamper is closed before the reader in finally, because the stamper still
@@ -138,14 +140,14 @@ namespace ResidentSpooler
                 {
                     // Only odd page counts get padding, so each new sheet starts on a recto. For
                     // example, 5 pages become 6 and 6 pages stay 6.
-                    if (reader.NumberOfPages % 2 == 1)
+                    if (pagesBefore % 2 == 1)
                     {
-                        stamper.InsertPage(reader.NumberOfPages + 1, iTextSharp.text.PageSize.A4);
-                        nbPages = reader.NumberOfPages + 1;
+                        stamper.InsertPage(pagesBefore + 1, iTextSharp.text.PageSize.A4);
+                        nbPages = pagesBefore + 1;
                     }
                     else
                     {
-                        nbPages = reader.NumberOfPages;
+                        nbPages = pagesBefore;
                     }
                 }
                 else
@@ -154,12 +156,12 @@ namespace ResidentSpooler
                     // the last page to the first, so each insert happens after pages whose numbers
                     // have not changed yet. For example, 3 pages become 1,b,2,b,3,b, which is 6
                     // pages.
-                    for (int n = reader.NumberOfPages; n >= 1; n--)
+                    for (int n = pagesBefore; n >= 1; n--)
                     {
                         stamper.InsertPage(n + 1, iTextSharp.text.PageSize.A4);
                     }
 
-                    nbPages = 2 * reader.NumberOfPages;
+                    nbPages = 2 * pagesBefore;
                 }
 
                 stamper.Close();
@@ -994,7 +996,7 @@ namespace ResidentSpooler
         {
             PdfContentByte cb = _stamper.GetOverContent(page);
 
-            cb.SetRGBColorFillF(1f, 1f, 1f);
+            cb.SetRgbColorFillF(1f, 1f, 1f);
             cb.Rectangle(x, y, w, h);
             cb.Fill();
         }
@@ -1010,7 +1012,7 @@ namespace ResidentSpooler
 
             cb.SetFontAndSize(BaseFont.
                 CreateFont(BaseFont.HELVETICA, BaseFont.CP1250, true), 10);
-            cb.SetRGBColorFillF(0, 0, 0);
+            cb.SetRgbColorFillF(0, 0, 0);
 
             for (int i = 0; i < adresse.Length; i++)
             {
@@ -1145,7 +1147,7 @@ namespace ResidentSpooler
             else 
                 baseFont = Font.HELVETICA;
 
-            Color color = GetColor(style.textColor);
+            BaseColor color = GetColor(style.textColor);
             int iStyle = Font.NORMAL;
 
             if (string.Equals(style.fontStyle, "italic", StringComparison.InvariantCultureIgnoreCase))
@@ -1161,24 +1163,24 @@ namespace ResidentSpooler
         /// <summary>
         /// Names must match exactly, in lower case. Any other value, null included, gives black.
         /// </summary>
-        private Color GetColor(string color)
+        private BaseColor GetColor(string color)
         {
-            Color result = Color.BLACK;
+            BaseColor result = BaseColor.Black;
 
             switch (color)
             {
-                case "black": result = Color.BLACK; break;
-                case "blue": result = Color.BLUE; break;
-                case "cyan": result = Color.CYAN; break;
-                case "dark-gray": result = Color.DARK_GRAY; break;
-                case "gray": result = Color.GRAY; break;
-                case "green": result = Color.GREEN; break;
-                case "light-gray": result = Color.LIGHT_GRAY; break;
-                case "magenta": result = Color.MAGENTA; break;
-                case "orange": result = Color.ORANGE; break;
-                case "red": result = Color.RED; break;
-                case "yellow": result = Color.YELLOW; break;
-                case "white": result = Color.WHITE; break;
+                case "black": result = BaseColor.Black; break;
+                case "blue": result = BaseColor.Blue; break;
+                case "cyan": result = BaseColor.Cyan; break;
+                case "dark-gray": result = BaseColor.DarkGray; break;
+                case "gray": result = BaseColor.Gray; break;
+                case "green": result = BaseColor.Green; break;
+                case "light-gray": result = BaseColor.LightGray; break;
+                case "magenta": result = BaseColor.Magenta; break;
+                case "orange": result = BaseColor.Orange; break;
+                case "red": result = BaseColor.Red; break;
+                case "yellow": result = BaseColor.Yellow; break;
+                case "white": result = BaseColor.White; break;
             }
             return result;
         }
