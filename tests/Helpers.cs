@@ -34,12 +34,12 @@ namespace Tests
         /// <summary>
         /// Runs a program to its end; returns its exit code, its output in output.
         /// </summary>
-        public static int Run(string file, string args, string home, string stdin, out string output, int timeoutMs = 60000)
+        public static int Run(string file, string args, string home, byte[] stdin, out string output, int timeoutMs = 60000)
         {
             Process p = Start(file, args, home, stdin != null);
             if (stdin != null)
             {
-                p.StandardInput.Write(stdin);
+                p.StandardInput.BaseStream.Write(stdin, 0, stdin.Length);
                 p.StandardInput.Close();
             }
             string o = p.StandardOutput.ReadToEnd();
