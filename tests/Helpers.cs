@@ -93,7 +93,7 @@ namespace Tests
                     if (condition())
                         return true;
                 }
-                catch (IOException)
+                catch (Exception)
                 {
                 }
                 Thread.Sleep(250);

@@ -1,0 +1,208 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Go2PDFCommon;
+using NetUpload;
+using Xunit;
+
+namespace Tests
+{
+    public class NetUploadTests
+    {
+        /// <summary>
+        /// Encrypts the transfer settings as ini_resident.cry beside a plain install.ini.
+        /// </summary>
+        internal static string Settings(string dir, string transfer, out string installIni, string install = null)
+        {
+            installIni = Path.Combine(dir, "install.ini");
+            File.WriteAllText(installIni, install ?? "[Customer]\nAppName=Demo\n[transfert]\nMADoutputfilepath=" + dir + "/mad\n");
+            string plain = Path.Combine(dir, "ini_resident.ini");
+            File.WriteAllText(plain, transfer);
+            string crypted = modcryptage.CryptFile(plain);
+            File.Delete(plain);
+            return crypted;
+        }
+
+        internal static string Document(string dir, string name = "doc.lgd", int size = 5000)
+        {
+            string file = Path.Combine(dir, name);
+            byte[] data = new byte[size];
+            new Random(size).NextBytes(data);
+            File.WriteAllBytes(file, data);
+            return file;
+        }
+
+        internal static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        internal static Process Server(string file, string args, int port)
+        {
+            Process p = Helpers.Start(file, args, null);
+            Assert.True(Helpers.WaitFor(() => { using (new TcpClient("127.0.0.1", port)) return true; }, 20000), file + " did not start");
+            return p;
+        }
+
+        internal static void Stop(Process p)
+        {
+            try { p.Kill(); p.WaitForExit(5000); } catch (InvalidOperationException) { }
+        }
+
+        [Fact]
+        public void CopyFileCopiesIntoItsFolderOrInstallIniFolder()
+        {
+            string dir = Helpers.TempDir();
+            Directory.CreateDirectory(Path.Combine(dir, "target"));
+            Directory.CreateDirectory(Path.Combine(dir, "mad"));
+            string installIni;
+            string doc = Document(dir);
+
+            UploaderFactory.GetUploader(Settings(dir, "[GENERAL]\nMODE=COPYFILE\n[COPYFILE]\nPATH=" + dir + "/target\n", out installIni), installIni).UploadFile(doc, null, null);
+            UploaderFactory.GetUploader(Settings(dir, "[GENERAL]\nMODE=COPYFILE\n", out installIni), installIni).UploadFile(doc);
+
+            Assert.Equal(File.ReadAllBytes(doc), File.ReadAllBytes(Path.Combine(dir, "target", "doc.lgd")));
+            Assert.Equal(File.ReadAllBytes(doc), File.ReadAllBytes(Path.Combine(dir, "mad", "doc.lgd")));
+        }
+
+        [Fact]
+        public void CopyFileFailsWhenTheTargetHoldsTheName()
+        {
+            string dir = Helpers.TempDir();
+            string installIni;
+            string doc = Document(dir);
+            IFileUploader uploader = UploaderFactory.GetUploader(Settings(dir, "[GENERAL]\nMODE=COPYFILE\n[COPYFILE]\nPATH=" + dir + "\n", out installIni), installIni);
+
+            Assert.Throws<IOException>(() => uploader.UploadFile(doc));
+        }
+
+        [Fact]
+        public void NullUploaderSendsNothing()
+        {
+            string dir = Helpers.TempDir();
+            string installIni;
+            IFileUploader uploader = UploaderFactory.GetUploader(Settings(dir, "[GENERAL]\nMODE=NULL\n", out installIni), installIni);
+
+            uploader.UploadFile(Path.Combine(dir, "missing.lgd"));
+            Assert.False(uploader.Interactive);
+        }
+
+        [Fact]
+        public void FtpSendsTheFileToTheServer()
+        {
+            string dir = Helpers.TempDir();
+            string root = Helpers.TempDir();
+            Directory.CreateDirectory(Path.Combine(root, "in"));
+            int port = FreePort();
+            Process server = Server("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p " + port + " -w -d " + root + " -u user -P secret", port);
+            try
+            {
+                string installIni;
+                string doc = Document(dir);
+                IFileUploader uploader = UploaderFactory.GetUploader(Settings(dir, "[GENERAL]\nMODE=FTP\n[FTP]\nFTPADR=127.0.0.1:" + port + "\nFTPLOGIN=user\nFTPMDP=secret\nFTPDESTPATH=in\n", out installIni), installIni);
+
+                uploader.UploadFile(doc);
+
+                Assert.Equal(File.ReadAllBytes(doc), File.ReadAllBytes(Path.Combine(root, "in", "doc.lgd")));
+            }
+            finally
+            {
+                Stop(server);
+            }
+        }
+
+        static Process WebDavServer(string root, int port)
+        {
+            string www = Path.Combine(root, "www");
+            Directory.CreateDirectory(Path.Combine(www, "dav"));
+            Directory.CreateDirectory(Path.Combine(root, "body"));
+            string output;
+            Helpers.Run("openssl", "passwd -apr1 secret", null, null, out output);
+            File.WriteAllText(Path.Combine(root, "htpasswd"), "user:" + output.Trim() + "\n");
+            File.WriteAllText(Path.Combine(root, "nginx.conf"),
+                "daemon off; user root; pid " + root + "/nginx.pid; error_log " + root + "/error.log;\nevents {}\n" +
+                "http { access_log off; client_body_temp_path " + root + "/body; client_max_body_size 100m;\n" +
+                "  server { listen 127.0.0.1:" + port + "; root " + www + ";\n" +
+                "    location / { dav_methods PUT; auth_basic \"dav\"; auth_basic_user_file " + root + "/htpasswd; } } }\n");
+            return Server("/usr/sbin/nginx", "-p " + root + " -c " + root + "/nginx.conf", port);
+        }
+
+        [Fact]
+        public void WebDavPutsTheFileWithBasicAuthentication()
+        {
+            string dir = Helpers.TempDir();
+            string root = Helpers.TempDir();
+            int port = FreePort();
+            Process server = WebDavServer(root, port);
+            try
+            {
+                string installIni;
+                string doc = Document(dir);
+                string settings = "[GENERAL]\nMODE=WEBDAV\n[HTTPS]\nHTTPSURL=http://127.0.0.1:" + port + "\nHTTPSLOGIN=user\nHTTPSMDP={0}\nHTTPSDESTPATH=dav\n";
+
+                UploaderFactory.GetUploader(Settings(dir, string.Format(settings, "secret"), out installIni), installIni).UploadFile(doc);
+                Assert.Equal(File.ReadAllBytes(doc), File.ReadAllBytes(Path.Combine(root, "www", "dav", "doc.lgd")));
+
+                string other = Document(dir, "other.lgd");
+                IFileUploader refused = UploaderFactory.GetUploader(Settings(dir, string.Format(settings, "wrong"), out installIni), installIni);
+                Assert.Throws<WebException>(() => refused.UploadFile(other));
+                Assert.False(File.Exists(Path.Combine(root, "www", "dav", "other.lgd")));
+            }
+            finally
+            {
+                Stop(server);
+            }
+        }
+
+        [Fact]
+        public void CredentialProviderFactoryPicksTheProviderFromInstallIni()
+        {
+            string dir = Helpers.TempDir();
+            string ini = Path.Combine(dir, "install.ini");
+            File.WriteAllText(ini, "[Customer]\nAppName=Demo\nucpType=crypt\n");
+            Assert.IsType<CryptCredentialProvider>(CredentialProviderFactory.GetProvider(ini));
+
+            File.WriteAllText(ini, "[Customer]\nAppName=Demo\n");
+            Assert.IsType<AskCredentialProvider>(CredentialProviderFactory.GetProvider(ini));
+        }
+
+        [Fact]
+        public void CryptCredentialProviderReadsBackWhatItStored()
+        {
+            string dir = Helpers.TempDir();
+            string app = "Test" + Guid.NewGuid().ToString("N");
+            string ini = Path.Combine(dir, "install.ini");
+            File.WriteAllText(ini, "[Customer]\nAppName=" + app + "\n");
+            ProgramDefinition definition = new ProgramDefinition(ini);
+            try
+            {
+                CryptCredentialProvider first = new CryptCredentialProvider();
+                first.setProgramDefinition(definition);
+                Thread typist = Dialogs.Answer("Authentification", "user", "Tab", "s3cret", "Return");
+                first.RetrieveData(false);
+                typist.Join();
+                Assert.Equal("user", first.GetLogin());
+                Assert.True(modcryptage.IsCrypted(Path.Combine(definition.LocalAppPath, "ucp-cfg.cry")));
+
+                CryptCredentialProvider second = new CryptCredentialProvider();
+                second.setProgramDefinition(definition);
+                second.RetrieveData(false);
+
+                Assert.False(second.Cancelled());
+                Assert.Equal("user", second.GetLogin());
+                Assert.Equal("s3cret", second.GetPassword());
+            }
+            finally
+            {
+                Directory.Delete(definition.LocalAppPath, true);
+            }
+        }
+    }
+}
