@@ -1026,7 +1026,9 @@ namespace ResidentSpooler
                 }
             }
 
-            Application.Exit();
+            // Run on the form's thread: Mono ends only the message loop of the thread that calls
+            // Application.Exit.
+            s_instance.BeginInvoke(new MethodInvoker(Application.Exit));
         }
 
 
