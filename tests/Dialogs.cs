@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Tests
 {
@@ -25,7 +26,8 @@ namespace Tests
             Stopwatch sw = Stopwatch.StartNew();
             while (sw.ElapsedMilliseconds < timeoutMs)
             {
-                string ids = Xdotool("search --name \"^" + title + "$\"");
+                // xdotool's patterns do not match accented letters: any run of them matches them.
+                string ids = Xdotool("search --name \"^" + System.Text.RegularExpressions.Regex.Replace(title, "[^ -~]+", ".*") + "$\"");
                 if (ids.Length > 0)
                     return ids.Split('\n')[0];
                 Thread.Sleep(300);
@@ -33,13 +35,16 @@ namespace Tests
             return null;
         }
 
-        public static Thread Answer(string title, params string[] input)
+        /// <summary>
+        /// The task's result is false when the window did not come.
+        /// </summary>
+        public static Task<bool> Answer(string title, params string[] input)
         {
-            Thread t = new Thread(() =>
+            return Task.Run(() =>
             {
                 string id = WaitWindow(title);
                 if (id == null)
-                    return;
+                    return false;
                 Thread.Sleep(700);
                 Xdotool("windowfocus --sync " + id);
                 foreach (string text in input)
@@ -48,10 +53,8 @@ namespace Tests
                     Xdotool((key ? "key --window " : "type --window ") + id + " \"" + text + "\"");
                     Thread.Sleep(200);
                 }
+                return true;
             });
-            t.IsBackground = true;
-            t.Start();
-            return t;
         }
     }
 }

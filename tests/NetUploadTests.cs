@@ -185,9 +185,9 @@ namespace Tests
             {
                 CryptCredentialProvider first = new CryptCredentialProvider();
                 first.setProgramDefinition(definition);
-                Thread typist = Dialogs.Answer("Authentification", "user", "Tab", "s3cret", "Return");
+                System.Threading.Tasks.Task<bool> typist = Dialogs.Answer("Authentification", "user", "Tab", "s3cret", "Return");
                 first.RetrieveData(false);
-                typist.Join();
+                Assert.True(typist.Result);
                 Assert.Equal("user", first.GetLogin());
                 Assert.True(modcryptage.IsCrypted(Path.Combine(definition.LocalAppPath, "ucp-cfg.cry")));
 
