@@ -97,9 +97,7 @@ namespace Tests
             string dir = Helpers.TempDir();
             string ps = Path.Combine(dir, "job.ps");
             File.WriteAllText(ps, "%!PS\n/Helvetica findfont 20 scalefont setfont 72 700 moveto (Bonjour) show showpage\n");
-            string gsDir = Helpers.TempDir();
-            File.Copy(Path.Combine(Helpers.MakeInstall("[customer]\nAppName=Demo\n"), "gsdll64.dll"), Path.Combine(gsDir, GsApi.GsDllName));
-            modOptions.Options.DirectoryGhostscriptBinaries = gsDir;
+            modOptions.Options.DirectoryGhostscriptBinaries = Helpers.SharedInstall;
 
             modGhostScript.CallGScript(ps, Path.Combine(dir, "job.pdf"), modOptions.Options, modGhostScript.tGhostscriptDevice.PDF);
 
@@ -110,7 +108,7 @@ namespace Tests
         [Fact]
         public void PackMakesAnArchiveThat7zaLists()
         {
-            string install = Helpers.MakeInstall("[customer]\nAppName=Demo\n");
+            string install = Helpers.SharedInstall;
             string dir = Helpers.TempDir();
             File.WriteAllText(Path.Combine(dir, "doc.xml"), "<job/>");
             File.WriteAllText(Path.Combine(dir, "doc.cry"), "data");

@@ -24,6 +24,13 @@ namespace Tests
             return dir;
         }
 
+        static readonly Lazy<string> s_sharedInstall = new Lazy<string>(() => MakeInstall("[customer]\nAppName=Demo\n"));
+
+        /// <summary>
+        /// One install folder for the in-process tests; it holds gsdll64.dll and the 7-Zip link.
+        /// </summary>
+        public static string SharedInstall { get { return s_sharedInstall.Value; } }
+
         public static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "g2p-tests", Guid.NewGuid().ToString("N"));

@@ -30,6 +30,7 @@ namespace Tests
                 Assert.Equal(job, File.ReadAllText(Directory.GetFiles(archive, "outfile_*.tm").Single()));
                 Assert.StartsWith("%PDF", File.ReadAllText(Directory.GetFiles(r.Output, "outfile_*.pdf").Single()));
                 Assert.Empty(Directory.GetFiles(r.Watched));
+                Assert.Equal(job, File.ReadAllText(Directory.GetFiles(r.Output, "outfile_*.tm").Single()));
             }
         }
 
