@@ -49,7 +49,7 @@ namespace Tests
                 Xdotool("windowfocus --sync " + id);
                 foreach (string text in input)
                 {
-                    bool key = text == "Return" || text == "Tab" || text == "Escape" || text.Contains("+") || text == "BackSpace";
+                    bool key = text.Length > 1 && System.Text.RegularExpressions.Regex.IsMatch(text, "^(Return|Tab|Escape|Down|Up|Home|End|space|BackSpace)$");
                     Xdotool((key ? "key --window " : "type --window ") + id + " \"" + text + "\"");
                     Thread.Sleep(200);
                 }
