@@ -14,8 +14,6 @@ out="$here/out"
 [ -f "$out/ResidentSpooler.exe" ] || { echo "build first: ./build.sh" >&2; exit 1; }
 
 cp -r "$out"/*.dll "$out"/*.exe "$out"/*.config "$out"/*.so "$dir"/
-case "$(uname -m)" in aarch64) skia=arm64 ;; *) skia=x64 ;; esac
-cp "$out/$skia/libSkiaSharp.so" "$dir"/
 mkdir -p "$dir/plugins" "$dir/transferts"
 chmod 700 "$dir"
 

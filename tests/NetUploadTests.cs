@@ -187,6 +187,8 @@ namespace Tests
                 first.setProgramDefinition(definition);
                 System.Threading.Tasks.Task<bool> typist = Dialogs.Answer("Authentification", "user", "Tab", "s3cret", "Return");
                 first.RetrieveData(false);
+                while (!typist.IsCompleted)
+                    System.Windows.Forms.Application.DoEvents();
                 Assert.True(typist.Result);
                 Assert.Equal("user", first.GetLogin());
                 Assert.True(modcryptage.IsCrypted(Path.Combine(definition.LocalAppPath, "ucp-cfg.cry")));

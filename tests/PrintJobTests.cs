@@ -26,7 +26,7 @@ namespace Tests
                 string output;
                 Helpers.Run("mono", "\"" + Path.Combine(r.Install, "MiniSpooler.exe") + "\" -PATHINSTALL\"" + r.Install + "\"", r.Home, Encoding.ASCII.GetBytes(job), out output);
 
-                Assert.True(Helpers.WaitFor(() => Directory.GetFiles(r.Output, "outfile_*.pdf").Length == 1), "no PDF from the driver");
+                Assert.True(Helpers.WaitFor(() => File.ReadAllText(Directory.GetFiles(r.Output, "outfile_*.pdf").Single()).Contains("%%EOF")), "no PDF from the driver");
                 Assert.Equal(job, File.ReadAllText(Directory.GetFiles(archive, "outfile_*.tm").Single()));
                 Assert.StartsWith("%PDF", File.ReadAllText(Directory.GetFiles(r.Output, "outfile_*.pdf").Single()));
                 Assert.Empty(Directory.GetFiles(r.Watched));
