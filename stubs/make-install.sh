@@ -46,6 +46,7 @@ ln -sf "$(command -v 7za)" "$dir/${app}_7za.exe"
 ln -sf "$(command -v gpg)" "$dir/gpg.exe"
 if ! gpg --homedir "$dir" --list-keys technique@mail.example >/dev/null 2>&1; then
   gpg --homedir "$dir" --batch --passphrase '' --quick-gen-key technique@mail.example default default never 2>/dev/null
+  gpgconf --homedir "$dir" --kill gpg-agent
 fi
 cp "$here/stubs/driver-standin.sh" "$dir/${app}Driver.exe"
 chmod +x "$dir/${app}Driver.exe"

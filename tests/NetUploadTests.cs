@@ -157,6 +157,8 @@ namespace Tests
             }
             finally
             {
+                string output;
+                Helpers.Run("/usr/sbin/nginx", "-p " + root + " -c " + root + "/nginx.conf -s stop", null, null, out output);
                 Stop(server);
             }
         }

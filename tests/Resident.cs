@@ -98,6 +98,8 @@ namespace Tests
             catch (InvalidOperationException)
             {
             }
+            string output;
+            Helpers.Run("gpgconf", "--homedir \"" + Install + "\" --kill gpg-agent", null, null, out output);
         }
     }
 }

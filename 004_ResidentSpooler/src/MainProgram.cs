@@ -470,6 +470,10 @@ namespace ResidentSpooler
                         // are always cleared for the next document.
                         s_instance.m_currentFile = null;
                         s_instance.m_processingDocument = false;
+                        // Uploads that ended while the document was still processed skipped their
+                        // notice, which waits for the processing to be over: it is given now.
+                        if (m_nbOkDocuments > 0 && s_instance.ShowNotifyUploadQueueEmpty)
+                            s_instance.NotifyUploadQueueEmpty();
                     }
                     else
                         Monitor.Exit(s_instance.m_waitLock);
