@@ -40,7 +40,7 @@ fi
 (cd "$dir" && csharp -r:Go2PDFCommon.dll -e 'Go2PDFCommon.modcryptage.CryptFile("ini_resident.ini");' >/dev/null)
 rm "$dir/ini_resident.ini"
 
-gs_lib=$(ldconfig -p | awk '/libgs\.so\.10 /{print $NF; exit}')
+gs_lib=$(ldconfig -p | awk '/libgs\.so\.10 /{lib=$NF} END{print lib}')
 ln -sf "$gs_lib" "$dir/gsdll64.dll"
 ln -sf "$(command -v 7za)" "$dir/${app}_7za.exe"
 ln -sf "$(command -v gpg)" "$dir/gpg.exe"
