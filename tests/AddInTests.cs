@@ -44,7 +44,7 @@ namespace Tests
             using (Resident r = WithAddIn(ModePlugin, "Init"))
             {
                 var message = Dialogs.Answer("Demo : Erreur", "Return");
-                r.Process = Helpers.Start("mono", "\"" + Path.Combine(r.Install, "ResidentSpooler.exe") + "\" -PATHINSTALL\"" + r.Install + "\"", r.Home);
+                r.Launch();
 
                 Assert.True(message.Result);
                 Assert.True(r.Process.WaitForExit(20000));

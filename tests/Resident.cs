@@ -35,9 +35,17 @@ namespace Tests
         public string Output { get { return Path.Combine(Watched, "working"); } }
         public string Transferts { get { return Path.Combine(Install, "transferts"); } }
 
-        public void Start()
+        /// <summary>
+        /// Starts the program without waiting for it.
+        /// </summary>
+        public void Launch()
         {
             Process = Helpers.Start("mono", "\"" + Path.Combine(Install, "ResidentSpooler.exe") + "\" -PATHINSTALL\"" + Install + "\"", Home);
+        }
+
+        public void Start()
+        {
+            Launch();
             Assert.True(Helpers.WaitFor(() => File.ReadAllText(Path.Combine(Output, "error.log")).Contains("Program started"), 30000), "no start");
             Thread.Sleep(1500);
         }

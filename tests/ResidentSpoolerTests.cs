@@ -56,7 +56,7 @@ namespace Tests
                 try
                 {
                     File.AppendAllText(Path.Combine(r.Install, "install.ini"), "ExternalConfigDirectory=http://127.0.0.1:" + port + "/config.txt\n");
-                    r.Process = Helpers.Start("mono", "\"" + Path.Combine(r.Install, "ResidentSpooler.exe") + "\" -PATHINSTALL\"" + r.Install + "\"", r.Home);
+                    r.Launch();
 
                     string remote = Path.Combine(r.Home, "AppData", "Temp", "Remote", "working", "error.log");
                     Assert.True(Helpers.WaitFor(() => File.ReadAllText(remote).Contains("Program started"), 30000));
