@@ -53,7 +53,7 @@ namespace Tests
 
         internal static void Stop(Process p)
         {
-            try { p.Kill(); p.WaitForExit(5000); } catch (InvalidOperationException) { }
+            try { p.Kill(); p.WaitForExit(5000); } catch (Exception e) when (e is InvalidOperationException || e is System.ComponentModel.Win32Exception) { }
         }
 
         [Fact]
@@ -106,9 +106,13 @@ namespace Tests
             {
                 string installIni;
                 string doc = Document(dir);
-                IFileUploader uploader = UploaderFactory.GetUploader(Settings(dir, "[GENERAL]\nMODE=FTP\n[FTP]\nFTPADR=127.0.0.1:" + port + "\nFTPLOGIN=user\nFTPMDP=secret\nFTPDESTPATH=in\n", out installIni), installIni);
+                IFileUploader uploader = UploaderFactory.GetUploader(Settings(dir, "[GENERAL]\nMODE=FTP\n[FTP]\nFTPADR=127.0.0.1:" + port + "\nFTPDESTPATH=in\n", out installIni), installIni);
 
+                System.Threading.Tasks.Task<bool> typist = Dialogs.Answer("Authentification", "user", "Tab", "secret", "Return");
                 uploader.UploadFile(doc);
+                while (!typist.IsCompleted)
+                    System.Windows.Forms.Application.DoEvents();
+                Assert.True(typist.Result);
 
                 Assert.Equal(File.ReadAllBytes(doc), File.ReadAllBytes(Path.Combine(root, "in", "doc.lgd")));
             }

@@ -68,7 +68,7 @@ namespace NetUpload
         FtpWebRequest    request    = WebRequest.Create( url ) as FtpWebRequest;
         request.EnableSsl           = false;
 
-        request.Credentials       = new NetworkCredential( m_parameters.FtpLogin, m_parameters.FtpPassword );
+        request.Credentials       = new NetworkCredential( m_credentialProvider.GetLogin(), m_credentialProvider.GetPassword() );
         request.KeepAlive         = false;
         request.UsePassive        = true;
         request.Method            = WebRequestMethods.Ftp.UploadFile;
