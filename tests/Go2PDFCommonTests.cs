@@ -41,6 +41,10 @@ namespace Tests
             File.WriteAllBytes(file, modcryptage.Crypt_69_ToBytes("héllo", "pass"));
 
             Assert.Equal("héllo", modcryptage.DeCrypt_69_ToString(file, "pass"));
+
+            byte[] binary = { 0x00, 0xFF, 0xC3, 0x28, 0x80, 0x0A };
+            File.WriteAllBytes(file, modcryptage.Crypt_69_ToBytes(binary, "pass"));
+            Assert.Equal(binary, modcryptage.Decrypt_69_ToBytes(file, "pass"));
         }
 
         [Fact]
@@ -59,6 +63,7 @@ namespace Tests
             Assert.Equal("3", back.GetValue("transfert", "Path"));
             Assert.Throws<Exception>(() => back.GetValue("transfert", "missing"));
             Assert.Null(new IniFile(false).GetValue("transfert", "missing"));
+            Assert.Throws<Exception>(() => new IniFile(true).GetValue("transfert", "missing"));
         }
 
         [Fact]
@@ -79,6 +84,22 @@ namespace Tests
             Assert.Equal("/a b/c", modArguments.ReduceQuotes("\"/a b/c\""));
             Assert.Equal("/a b/c", modArguments.ReduceQuotes("/a b/c\""));
             Assert.Equal("\"", modArguments.ReduceQuotes("\""));
+        }
+
+        [Fact]
+        public void CommandArgumentsAreReadOnFirstUse()
+        {
+            typeof(modArguments).GetField("_arguments", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+
+            Assert.Equal(Environment.GetCommandLineArgs().Length, modArguments.CommandArgumentsCount);
+            Assert.Equal(Environment.GetCommandLineArgs()[0], modArguments.CommandArgument(0, false));
+        }
+
+        [Fact]
+        public void WinVersionTextNamesAVersionItDoesNotList()
+        {
+            Assert.Equal(ModVersionInfo.viWinVersionConstants.viWinUnknown, ModVersionInfo.WinVersion);
+            Assert.Equal(Environment.OSVersion.VersionString, ModVersionInfo.WinVersionText);
         }
 
         [Fact]
@@ -121,6 +142,9 @@ namespace Tests
             Assert.Equal(0, Helpers.Run("7za", "l -pARCHIVE_PASSWORD_PLACEHOLDER \"" + archive + "\"", null, null, out output));
             Assert.Contains("doc.xml", output);
             Assert.Contains("doc.cry", output);
+
+            File.Delete(Path.Combine(dir, "doc.cry"));
+            Assert.Throws<ApplicationException>(() => new modPacking(install).Pack(Path.Combine(dir, "doc.xml"), Path.Combine(dir, "doc.cry")));
         }
     }
 }

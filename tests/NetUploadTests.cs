@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Go2PDFCommon;
 using NetUpload;
@@ -94,14 +95,34 @@ namespace Tests
             Assert.False(uploader.Interactive);
         }
 
+        /// <summary>
+        /// pyftpdlib with TLS required on the control and data connections, and its own
+        /// self-signed certificate.
+        /// </summary>
+        static Process FtpsServer(string root, int port, out X509Certificate2 certificate)
+        {
+            string output;
+            Helpers.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout " + root + "/key.pem -out " + root + "/cert.pem", null, null, out output);
+            certificate = new X509Certificate2(Path.Combine(root, "cert.pem"));
+            File.WriteAllText(Path.Combine(root, "server.py"),
+                "import sys\nfrom pyftpdlib.authorizers import DummyAuthorizer\nfrom pyftpdlib.handlers import TLS_FTPHandler\nfrom pyftpdlib.servers import FTPServer\n" +
+                "a = DummyAuthorizer(); a.add_user('user', 'secret', sys.argv[2], perm='elradfmw')\n" +
+                "h = TLS_FTPHandler; h.authorizer = a; h.certfile = sys.argv[3]; h.keyfile = sys.argv[4]; h.tls_control_required = h.tls_data_required = True\n" +
+                "FTPServer(('127.0.0.1', int(sys.argv[1])), h).serve_forever()\n");
+            return Server("/usr/bin/python3", root + "/server.py " + port + " " + root + " " + root + "/cert.pem " + root + "/key.pem", port);
+        }
+
         [Fact]
-        public void FtpSendsTheFileToTheServer()
+        public void FtpSendsTheFileToTheServerOverTls()
         {
             string dir = Helpers.TempDir();
             string root = Helpers.TempDir();
             Directory.CreateDirectory(Path.Combine(root, "in"));
             int port = FreePort();
-            Process server = Server("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p " + port + " -w -d " + root + " -u user -P secret", port);
+            X509Certificate2 certificate;
+            Process server = FtpsServer(root, port, out certificate);
+            // The test's own server certificate is the one trusted.
+            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => cert.GetCertHashString() == certificate.GetCertHashString();
             try
             {
                 string installIni;
@@ -118,6 +139,7 @@ namespace Tests
             }
             finally
             {
+                ServicePointManager.ServerCertificateValidationCallback = null;
                 Stop(server);
             }
         }
@@ -154,10 +176,23 @@ namespace Tests
                 UploaderFactory.GetUploader(Settings(dir, string.Format(settings, "secret"), out installIni), installIni).UploadFile(doc);
                 Assert.Equal(File.ReadAllBytes(doc), File.ReadAllBytes(Path.Combine(root, "www", "dav", "doc.lgd")));
 
+                // A refused password is asked again; cancelling the dialog ends the upload.
                 string other = Document(dir, "other.lgd");
+                System.Threading.Tasks.Task<bool> typist = Dialogs.Answer("Authentification", "Tab", "secret", "Return");
+                UploaderFactory.GetUploader(Settings(dir, string.Format(settings, "wrong"), out installIni), installIni).UploadFile(other);
+                while (!typist.IsCompleted)
+                    System.Windows.Forms.Application.DoEvents();
+                Assert.True(typist.Result);
+                Assert.Equal(File.ReadAllBytes(other), File.ReadAllBytes(Path.Combine(root, "www", "dav", "other.lgd")));
+
+                string third = Document(dir, "third.lgd");
                 IFileUploader refused = UploaderFactory.GetUploader(Settings(dir, string.Format(settings, "wrong"), out installIni), installIni);
-                Assert.Throws<WebException>(() => refused.UploadFile(other));
-                Assert.False(File.Exists(Path.Combine(root, "www", "dav", "other.lgd")));
+                typist = Dialogs.Answer("Authentification", "Escape");
+                Assert.Throws<CancelUploadException>(() => refused.UploadFile(third));
+                while (!typist.IsCompleted)
+                    System.Windows.Forms.Application.DoEvents();
+                Assert.True(typist.Result);
+                Assert.False(File.Exists(Path.Combine(root, "www", "dav", "third.lgd")));
             }
             finally
             {

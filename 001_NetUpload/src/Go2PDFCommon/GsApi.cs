@@ -69,7 +69,7 @@ namespace Go2PDFCommon
         // The definition is platform independent.
         // [Ghostscript API function gsapi_revision]
         private delegate int GsApiRevisionInvoker(
-            ref GSVersion version,
+            IntPtr version,
             int len /* sizeof(gsapi_revision_t) */
         );
         // Delegate used to load Ghostscript dynamically.
@@ -239,8 +239,8 @@ namespace Go2PDFCommon
                     // Set the callbacks for stdin, stdout and stderr with a call
                     // to the Ghostscript function gsapi_set_stdio.
                     gsdll_stdin_delegate gsdll_stdin_dgt = new gsdll_stdin_delegate(GsApi.gsdll_stdin);                    
-                    // The delegates are held in locals so they stay reachable while native code
-                    // may call them, up to gsapi_exit.
+                    // The delegates are held in locals and kept alive below, so they stay
+                    // reachable while native code may call them, up to gsapi_exit.
                     gsdll_stdout_delegate gsdll_stdout_dgt = new gsdll_stdout_delegate(gsdll_stdout);                    
                     gsdll_stderr_delegate gsdll_stderr_dgt = new gsdll_stderr_delegate(gsdll_stderr);
                     rc = gsapi_set_stdio(gsInstance,
@@ -260,6 +260,9 @@ namespace Go2PDFCommon
 
                     // Call the Ghostscript function to delete the handle.
                     gsapi_delete_instance(gsInstance);
+                    GC.KeepAlive(gsdll_stdin_dgt);
+                    GC.KeepAlive(gsdll_stdout_dgt);
+                    GC.KeepAlive(gsdll_stderr_dgt);
 
                     if (rc < 0)
                         throw new Exception("Unable to generate file " + rc);
@@ -280,24 +283,26 @@ namespace Go2PDFCommon
         }
         /// <summary>
         /// Loads the library only to read the revision, then unloads it. The string fields are
-        /// marshalled into managed strings before ReleaseGS runs.
+        /// copied into managed strings before ReleaseGS runs; the library's own strings are not
+        /// freed.
         /// </summary>
         internal static GSVersion GetGhostscriptRevision()
         {
           InitGs();
+          IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(GSVersion)));
           try
           {
             // Call the Ghostscript function to get the revision numbers.
-            GSVersion gsVersion = new GSVersion();
             // The struct size is passed so that Ghostscript can check it against its own
             // gsapi_revision_t. A nonzero return means the size does not match.
-            int rc = gsapi_revision(ref gsVersion, Marshal.SizeOf(typeof(GSVersion)));
+            int rc = gsapi_revision(buffer, Marshal.SizeOf(typeof(GSVersion)));
             if (rc != 0)
               throw new System.ApplicationException("Unable to get ghostscript revision");
-            return gsVersion;
+            return (GSVersion)Marshal.PtrToStructure(buffer, typeof(GSVersion));
           }
           finally
           {
+            Marshal.FreeHGlobal(buffer);
             ReleaseGS();
           }
         }

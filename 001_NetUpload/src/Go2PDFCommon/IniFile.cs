@@ -48,7 +48,7 @@ namespace Go2PDFCommon
         public IniFile(bool strict)
         {
             _sections = new List<Section>();
-            _strict = false;
+            _strict = strict;
         }
 
         public void ReadFrom(Stream stream)

@@ -191,7 +191,7 @@ namespace Go2PDFCommon
                     case viWinVersionConstants.viWinSeven:
                         return "Windows Seven";
                     default:
-                        throw new ApplicationException("Unknown windows version");
+                        return Environment.OSVersion.VersionString;
                 }
             }
 		}

@@ -34,7 +34,7 @@ namespace Go2PDFCommon
         /// <value>The command arguments count.</value>
         public static int CommandArgumentsCount
         {
-            get { return _arguments.Count; }
+            get { zInitArguments(); return _arguments.Count; }
         }
 
         /// <summary>
@@ -45,6 +45,7 @@ namespace Go2PDFCommon
         /// <returns></returns>
         public static string CommandArgument(int index, bool ReducedQuotes)
         {
+            zInitArguments();
             if (ReducedQuotes)
                 return ReduceQuotes(_arguments[index]);
             else

@@ -143,10 +143,11 @@ namespace Go2PDFCommon {
       else
         cmd.WindowStyle = ProcessWindowStyle.Hidden;
 
-      Process proces = Process.Start(cmd);
-      // Blocks the calling thread until the program exits and returns its exit code.
-      proces.WaitForExit();
-      return proces.ExitCode;
+      using (Process proces = Process.Start(cmd)) {
+        // Blocks the calling thread until the program exits and returns its exit code.
+        proces.WaitForExit();
+        return proces.ExitCode;
+      }
 
 
     }
@@ -159,7 +160,7 @@ namespace Go2PDFCommon {
         cmd.WindowStyle = ProcessWindowStyle.Normal;
       else
         cmd.WindowStyle = ProcessWindowStyle.Hidden;
-      Process proces = Process.Start(cmd);
+      using (Process proces = Process.Start(cmd)) { }
     }
 #endregion
 
@@ -243,8 +244,8 @@ namespace Go2PDFCommon {
       int cpt = 0;
       if (DLLHandle != IntPtr.Zero) {
         // Keeps calling FreeLibrary until it fails, pumping messages between calls; the returned
-        // count is how many extra calls succeeded.
-        while (!Win32.FreeLibrary(DLLHandle)) {
+        // count is how many calls succeeded.
+        while (Win32.FreeLibrary(DLLHandle)) {
           cpt++;
           System.Windows.Forms.Application.DoEvents();
         }
@@ -288,10 +289,10 @@ namespace Go2PDFCommon {
     ///<returns>Base directory as a string (X:\Users\[user\Application Data for vista and older or X:\Documents and Settings\[user]</returns>
     public static string GetUserBaseDirectory () {
       System.Text.StringBuilder lpProfileDir = new System.Text.StringBuilder(Win32.MAX_PATH);
-      IntPtr hToken = System.Security.Principal.WindowsIdentity.GetCurrent().Token;
       int pcchSize = lpProfileDir.Capacity;
 
-      Win32.GetUserProfileDirectory(hToken, lpProfileDir, ref pcchSize);
+      using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+        Win32.GetUserProfileDirectory(identity.Token, lpProfileDir, ref pcchSize);
       return lpProfileDir.ToString();
     }
 

@@ -46,8 +46,14 @@ namespace Go2PDFCommon
             processInfo.CreateNoWindow = true;
             processInfo.LoadUserProfile = false;
             
-            System.Diagnostics.Process p = System.Diagnostics.Process.Start(processInfo);
-            p.WaitForExit();
+            using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(processInfo))
+            {
+                p.WaitForExit();
+                // Any exit code but 0 (1 is a warning, such as a locked file left out) means the
+                // archive is missing or incomplete.
+                if (p.ExitCode != 0)
+                    throw new ApplicationException("Packing failed with exit code " + p.ExitCode);
+            }
 
             return tmp;
         }

@@ -71,14 +71,16 @@ namespace Go2PDFCommon
 			}
 		}
 		/// <summary>
-		/// Goes through a string, so the bytes come back UTF-8 re-encoded and are not the raw
-		/// decrypted bytes. Invalid UTF-8 sequences become replacement characters.
+		/// Returns the decrypted bytes as they are, so binary content comes back unchanged.
 		/// </summary>
 		public static byte[] Decrypt_69_ToBytes(string fichier, string motPasse)
 		{
-
-			return Encoding.UTF8.GetBytes(DeCrypt_69_ToString(fichier, motPasse));
-
+			using (CryptedReader cr = new CryptedReader(fichier, Encoding.ASCII.GetBytes(motPasse)))
+			using (MemoryStream ms = new MemoryStream())
+			{
+				cr.CopyTo(ms);
+				return ms.ToArray();
+			}
 		}
 		/// <summary>
 		/// Writes "&lt;name&gt;.cry" next to the source and replaces any existing file of that

@@ -66,7 +66,7 @@ namespace NetUpload
         Uri url = new Uri( "ftp://" + m_parameters.FtpAddress + "/" + m_parameters.FtpDestinationPath + "/" + fileInfo.Name );
 
         FtpWebRequest    request    = WebRequest.Create( url ) as FtpWebRequest;
-        request.EnableSsl           = false;
+        request.EnableSsl           = true;
 
         request.Credentials       = new NetworkCredential( m_credentialProvider.GetLogin(), m_credentialProvider.GetPassword() );
         request.KeepAlive         = false;

@@ -177,7 +177,7 @@ namespace NetUpload
 
             #region get HTTP authorization header
 
-            _credentialProvider.RetrieveData(false);
+            _credentialProvider.RetrieveData(previousInvalid);
             if (_credentialProvider.Cancelled())
                 throw new CancelUploadException();
 
@@ -191,10 +191,12 @@ namespace NetUpload
             #endregion get HTTP authorization header
 
             // build POST data
-            FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-            byte[] fileContents = new byte[fileStream.Length];
-            fileStream.Read(fileContents, 0, (int)fileStream.Length);
-            fileStream.Close();
+            byte[] fileContents;
+            using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                fileContents = new byte[fileStream.Length];
+                fileStream.Read(fileContents, 0, (int)fileStream.Length);
+            }
             request.Method = "PUT";
             request.ContentLength = fileContents.Length;
 
@@ -204,9 +206,8 @@ namespace NetUpload
 
             request.PreAuthenticate = true;
                        
-            Stream requestStream = request.GetRequestStream();
-            requestStream.Write(fileContents, 0, fileContents.Length);
-            requestStream.Close();
+            using (Stream requestStream = request.GetRequestStream())
+                requestStream.Write(fileContents, 0, fileContents.Length);
             
             HttpWebResponse response = (HttpWebResponse) request.GetResponse();
             try
