@@ -95,8 +95,25 @@ namespace Tests
             string output;
             int code = Helpers.Run("mono", "\"" + Path.Combine(Helpers.Out, "Installerv2.exe") + "\" --path /no/such/folder --name Demo", null, null, out output);
 
-            Assert.Equal(0, code);
+            Assert.NotEqual(0, code);
             Assert.Contains("Chemin incorrect", output);
+        }
+
+        /// <summary>
+        /// Mono has no print spooler, so each step fails at its first Windows call, with a
+        /// failure exit code; the stack trace shows which step ran.
+        /// </summary>
+        [Fact]
+        public void InstallerRunsTheAskedStepAndReportsItsFailure()
+        {
+            string output;
+            string installer = "\"" + Path.Combine(Helpers.Out, "Installerv2.exe") + "\"";
+
+            Assert.NotEqual(0, Helpers.Run("mono", installer + " --path " + Helpers.TempDir() + " --name Demo", null, null, out output));
+            Assert.Contains("Installer.Install", output);
+
+            Assert.NotEqual(0, Helpers.Run("mono", installer + " --uninstall", null, null, out output));
+            Assert.DoesNotContain("Installer.Install", output);
         }
     }
 }

@@ -225,13 +225,12 @@ namespace Installerv2
                 drivInfo.pDependentFiles = sbf;
                 drivInfo.pMonitorName = m_monitorName;
                 drivInfo.pDefaultDataType = "RAW";
-                // AddPrinterDriver returns 0 on failure. The failure is only printed, so the
-                // printer step still runs and fails in turn.
+                // AddPrinterDriver returns 0 on failure, which stops the installation.
                 dError = AddPrinterDriver(null, 3, ref drivInfo);
                 if (dError == 0)
                 {
                     int error = Marshal.GetLastWin32Error();
-                    Console.Out.WriteLine("Driver install failed with error " + error);
+                    throw new Exception("Driver install failed with error " + error);
                 }
             }
         }
@@ -276,7 +275,7 @@ namespace Installerv2
                 }
                 else
                 {
-                    Console.Out.Write("AddPrinter failed with error " + Marshal.GetLastWin32Error());
+                    throw new Exception("AddPrinter failed with error " + Marshal.GetLastWin32Error());
                 }
 
             }

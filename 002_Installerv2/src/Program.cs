@@ -14,7 +14,7 @@ namespace Installerv2
     {
         #region Exceptions
         /// <summary>
-        /// Parse errors print only the message and leave the exit code at 0.
+        /// Parse errors print only the message and set exit code -1.
         /// </summary>
         private class InvalidArgumentsException : Exception
         {
@@ -45,7 +45,7 @@ namespace Installerv2
         #endregion
         /// <summary>
         /// Any other exception prints its stack trace and sets exit code -1. Failures inside
-        /// Install or Uninstall are caught in Start, so they never reach this handler.
+        /// Install or Uninstall are caught in Start, which prints them and sets the same code.
         /// </summary>
         static void Main(string[] args)
         {
@@ -58,6 +58,7 @@ namespace Installerv2
             catch (InvalidArgumentsException e)
             {
                 Console.Out.WriteLine(e.Message);
+                Environment.ExitCode = -1;
             }
             catch (Exception e)
             {
@@ -80,9 +81,7 @@ namespace Installerv2
             {
                 for (int i = 0; i < args.Length; i++)
                 {
-                    // Options are recognised only when there are more than two arguments in total,
-                    // so "--uninstall" on its own is ignored and the tool installs instead.
-                    if (args[i].StartsWith("--") && args.Length > 2)
+                    if (args[i].StartsWith("--"))
                     {
                         string arg = args[i].Substring(2);
                         if (arg == "path")
@@ -137,6 +136,7 @@ namespace Installerv2
                 catch (Exception e)
                 {
                     Console.Out.WriteLine(e.Message);
+                    Environment.ExitCode = -1;
                 }
             }
             else
@@ -150,6 +150,7 @@ namespace Installerv2
                 {
                     Console.Out.WriteLine(e.Message);
                     Console.Out.WriteLine(e.StackTrace);
+                    Environment.ExitCode = -1;
                 }
             }
         }
