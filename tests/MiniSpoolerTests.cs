@@ -10,13 +10,15 @@ namespace Tests
     {
         static readonly byte[] Job = Encoding.ASCII.GetBytes("%!PS-Adobe-3.0\n%%For: alice\n%%Title: (Lettre)\nshowpage\n");
 
-        static string Spool(string installDir, string installIni, byte[] job, string home, bool withSwitch = true)
+        /// <summary>
+        /// Returns the exit code.
+        /// </summary>
+        static int Spool(string installDir, string installIni, byte[] job, string home, bool withSwitch = true)
         {
             File.WriteAllText(Path.Combine(installDir, "install.ini"), installIni);
             string exe = withSwitch ? Path.Combine(Helpers.Out, "MiniSpooler.exe") : Path.Combine(installDir, "MiniSpooler.exe");
             string output;
-            Helpers.Run("mono", "\"" + exe + "\"" + (withSwitch ? " -PATHINSTALL\"" + installDir + "\"" : ""), home, job, out output);
-            return output;
+            return Helpers.Run("mono", "\"" + exe + "\"" + (withSwitch ? " -PATHINSTALL\"" + installDir + "\"" : ""), home, job, out output);
         }
 
         static string SingleJobFile(string folder)
@@ -45,6 +47,21 @@ namespace Tests
 
             Assert.Equal(Job, File.ReadAllBytes(SingleJobFile(Path.Combine(dir, "a"))));
             Assert.Equal(Job, File.ReadAllBytes(SingleJobFile(Path.Combine(dir, "b"))));
+        }
+
+        [Fact]
+        public void AMissingDoubleRunFolderFailsTheJobWithoutLeavingAFileAndIsLogged()
+        {
+            foreach (string binary in new[] { "0", "1" })
+            {
+                string dir = Helpers.TempDir();
+                Directory.CreateDirectory(Path.Combine(dir, "a"));
+                int code = Spool(dir, "[customer]\nAppName=Demo\nCreationPath=" + dir + "/a\nBinary=" + binary + "\nDoubleRun=1\nDoubleRunOutputPath=" + dir + "/missing\n", Job, dir);
+
+                Assert.NotEqual(0, code);
+                Assert.Empty(Directory.GetFiles(Path.Combine(dir, "a"), "outfile_*"));
+                Assert.Contains("Win32Exception", File.ReadAllText(Path.Combine(dir, "a", "logs", "spooler.log")));
+            }
         }
 
         [Fact]

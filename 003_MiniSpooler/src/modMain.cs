@@ -44,7 +44,7 @@ namespace MiniSpooler
         /// <summary>
         /// Reads settings from install.ini, then copies standard input into a new, uniquely named
         /// .tm file. A second copy is written when DoubleRun is on. Any exception is logged and
-        /// then swallowed, so the process exit code is the only failure signal.
+        /// then swallowed; the process exit code -1 is the only failure signal.
         /// </summary>
         [STAThread]
         public static void Main()
@@ -138,13 +138,13 @@ namespace MiniSpooler
                     // actually created. The delete on failure depends on that.
                     IntPtr outHandle = GetFileHandle(ref outputPath);
                     IntPtr outputAuxHandle = IntPtr.Zero;
-                    if (!string.IsNullOrEmpty(outputPathAux))
-                    {
-                        displayBufferAux = System.IO.Path.Combine(outputPathAux, fileName);
-                        outputAuxHandle = GetFileHandle(ref displayBufferAux);
-                    }
                     try
                     {
+                        if (!string.IsNullOrEmpty(outputPathAux))
+                        {
+                            displayBufferAux = System.IO.Path.Combine(outputPathAux, fileName);
+                            outputAuxHandle = GetFileHandle(ref displayBufferAux);
+                        }
                         nbrBytesRead = Console.OpenStandardInput().Read(chunk, 0, chunk.Length);
                         while (nbrBytesRead != 0)
                         {
@@ -169,7 +169,7 @@ namespace MiniSpooler
                         // the primary handle allows FILE_SHARE_DELETE, the delete can proceed
                         // while the file is still open.
                         System.IO.File.Delete(outputPath);
-                        if (!string.IsNullOrEmpty(displayBufferAux))
+                        if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
                         {
                             System.IO.File.Delete(displayBufferAux);
                         }
@@ -184,6 +184,10 @@ namespace MiniSpooler
                         throw;
                     }
                     CloseHandle(outHandle);
+                    if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                    {
+                        CloseHandle(outputAuxHandle);
+                    }
                 }
                 else
                 {
@@ -233,13 +237,13 @@ namespace MiniSpooler
                     outputPath = System.IO.Path.Combine(outputPath, fileName);
                     IntPtr outHandle = GetFileHandle(ref outputPath);
                     IntPtr outputAuxHandle = IntPtr.Zero;
-                    if (!string.IsNullOrEmpty(outputPathAux))
-                    {
-                        fileaux = System.IO.Path.Combine(outputPathAux, fileName);
-                        outputAuxHandle = GetFileHandle(ref fileaux);
-                    }
                     try
                     {
+                        if (!string.IsNullOrEmpty(outputPathAux))
+                        {
+                            fileaux = System.IO.Path.Combine(outputPathAux, fileName);
+                            outputAuxHandle = GetFileHandle(ref fileaux);
+                        }
                         // do-while, because the first chunk has already been read. It is written
                         // even when it holds zero bytes.
                         do
@@ -256,13 +260,21 @@ namespace MiniSpooler
                             nbrBytesRead = Console.OpenStandardInput().Read(chunk, 0, chunk.Length);
                         } while (nbrBytesRead != 0);
                         CloseHandle(outHandle);
+                        if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                        {
+                            CloseHandle(outputAuxHandle);
+                        }
                     }
                     catch (Exception)
                     {
-                        // Unlike binary mode, this path removes only the primary file and leaves
-                        // the auxiliary handle and its file as they are.
+                        // As in binary mode, both partial output files are removed.
                         System.IO.File.Delete(outputPath);
                         CloseHandle(outHandle);
+                        if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                        {
+                            System.IO.File.Delete(fileaux);
+                            CloseHandle(outputAuxHandle);
+                        }
                         Environment.ExitCode = -1;
                         throw;
                     }
@@ -270,6 +282,7 @@ namespace MiniSpooler
             }
             catch (Exception ex)
             {
+                Environment.ExitCode = -1;
                 // PATHINSTALL is re-read here with the executable-folder fallback used at startup.
                 string pathInstall = Go2PDFCommon.modArguments.CommandSwitch("PATHINSTALL", true);
                 if (string.IsNullOrEmpty(pathInstall))
@@ -280,11 +293,14 @@ namespace MiniSpooler
                 section = "customer";
                 key = "LogFilePath";
                 string logFilePath = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
-                // Without LogFilePath the log goes to "logs\spooler.log" under the output folder.
-                // By this point outputPath may already include the generated file name.
+                // Without LogFilePath the log goes to "logs\spooler.log" under the output folder,
+                // made when missing. By this point outputPath may include the generated file name.
+                string logFolder = null;
                 if (string.IsNullOrEmpty(logFilePath))
                 {
-                    string logFolder = System.IO.Path.Combine(outputPath, "logs");
+                    if (System.IO.Path.GetFileName(outputPath).StartsWith("outfile_"))
+                        outputPath = System.IO.Path.GetDirectoryName(outputPath);
+                    logFolder = System.IO.Path.Combine(outputPath, "logs");
                     logFilePath = System.IO.Path.Combine(logFolder, "spooler.log");
                 }
                 // When no output path was ever set, nothing is logged.
@@ -292,6 +308,8 @@ namespace MiniSpooler
                 {
                     try
                     {
+                        if (logFolder != null)
+                            System.IO.Directory.CreateDirectory(logFolder);
                         System.IO.FileStream logStream = new System.IO.FileStream(logFilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write);
                         System.IO.StreamWriter logWriter = new System.IO.StreamWriter(logStream);
                         // Each entry is a UTC timestamp followed by the full exception text. Any
