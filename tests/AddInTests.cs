@@ -63,6 +63,15 @@ namespace Tests
                 Assert.Matches("^[0-9]+" + System.Environment.MachineName + "sans-xml\\.lgd$", Path.GetFileName(package));
                 Assert.Equal(new[] { ".cry" }, Directory.GetFiles(Resident.Unpack(package)).Select(Path.GetExtension));
 
+                // The dates this add-in fills stay when DriverLight fills the name after it.
+                Mode(r, "Fill");
+                r.Drop("dates.tm", Resident.Job("Dates", Resident.Line(72, 700, "Dates")));
+                XmlDocument xml = new XmlDocument();
+                xml.Load(Directory.GetFiles(Resident.Unpack(r.Packages(2).Single(p => p != package)), "*.xml").Single());
+                XmlElement options = (XmlElement)xml.SelectSingleNode("/job/document/options");
+                Assert.Equal("31/01/2027 18:00:00", options.GetAttribute("LatestDate"));
+                Assert.Equal("15/01/2027 09:30:00", options.GetAttribute("ShortestDate"));
+
                 Mode(r, "CreateXmlOnly");
                 r.Drop("xml-seul.tm", Resident.Job("XML seul", Resident.Line(72, 700, "Deux")));
                 Assert.True(Helpers.WaitFor(() => Directory.GetFiles(r.Output, "*xml-seul.xml").Length == 1));
@@ -76,11 +85,16 @@ namespace Tests
                     Assert.True(message.Result, exception[1]);
                 }
 
+                // An add-in that returns fewer PDFs than it got: the one it kept back is removed.
+                Mode(r, "Hold");
+                r.Drop("retenu.tm", Resident.Job("Retenu", Resident.Line(72, 700, "Cinq")));
+                Assert.True(Helpers.WaitFor(() => !new[] { Path.Combine(r.Watched, "retenu.tm"), Path.Combine(r.Output, "retenu.tm"), Path.Combine(r.Output, "retenu.pdf") }.Any(File.Exists)));
+
                 Mode(r, "Nothing");
                 r.Drop("rien.tm", Resident.Job("Rien", Resident.Line(72, 700, "Quatre")));
                 Assert.True(Helpers.WaitFor(() => File.Exists(Path.Combine(r.Output, "rien.pdf"))));
                 System.Threading.Thread.Sleep(2000);
-                Assert.Single(Directory.GetFiles(r.Transferts, "*.lgd"));
+                Assert.Equal(2, Directory.GetFiles(r.Transferts, "*.lgd").Length);
             }
         }
 

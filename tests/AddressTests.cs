@@ -77,6 +77,12 @@ namespace Tests
             Assert.Equal("ES", m.GetCountryCode("ESPAGNE"));
             Assert.Throws<KeyNotFoundException>(() => m.GetCountryCode("ATLANTIDE"));
 
+            // Names are kept without their accents, as addresses write them; a name met twice
+            // that way does not stop the load.
+            Program("<countries><country name=\"RÉPUBLIQUE TCHÈQUE\" code=\"CZ\"/><country name=\"PÉROU\" code=\"PE\"/><country name=\"PEROU\" code=\"PE\"/></countries>");
+            Assert.True(MainProgram.IsValidCountry("REPUBLIQUE TCHEQUE"));
+            Assert.True(MainProgram.IsValidCountry("PEROU"));
+
             Program(null);
             Assert.True(MainProgram.IsValidCountry("ATLANTIDE"));
         }

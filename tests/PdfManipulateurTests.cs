@@ -76,7 +76,7 @@ namespace Tests
         public void ConcatenerPdfsWithOneAndWithThreeFiles()
         {
             string alone = Pdf(2);
-            Assert.Equal(1, PdfManipulateur.ConcatenerPdfs(new StringCollection { alone }));
+            Assert.Equal(2, PdfManipulateur.ConcatenerPdfs(new StringCollection { alone }));
             Assert.Equal(2, PdfManipulateur.NombreDePages(alone));
 
             string first = Pdf(2, "a"), second = Pdf(1, "b"), third = Pdf(3, "c");

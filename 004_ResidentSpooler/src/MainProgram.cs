@@ -254,6 +254,7 @@ namespace ResidentSpooler
                     WebResponse res = req.GetResponse();
                     TextReader sr = new StreamReader(res.GetResponseStream());
                     string all = sr.ReadToEnd();
+                    res.Close();
                     // Splitting on both CR and LF leaves empty entries, but the first entry is
                     // still the first line; Split always returns at least one element, so the else
                     // branch cannot be reached.
@@ -280,9 +281,7 @@ namespace ResidentSpooler
                 Thread.Sleep(6000);
                 count++;
             }
-            // If the folder appears on the tenth wait, count is still 10 and the program exits
-            // anyway.
-            if (count == 10)
+            if (!Directory.Exists(m_configurationPath))
             {
                 MessageBox.Show("Le répertoire contenant la configuration n'est pas accessible. L'application va se fermer", modDoc2Post.AppName + " : Erreur", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Environment.Exit(1);
@@ -664,10 +663,9 @@ namespace ResidentSpooler
                             // On essaye de supprimer les fichiers temporaires. On les efface dans tous les cas. Au pire cela chgera de nom la prochaine fois.
 
                             bool suppr = false; int nb = 0;
-                            // Temporary files must be gone before continuing; the loop retries
-                            // until every delete succeeds, with no limit on attempts and no pause
-                            // between them.
-                            while (suppr == false)
+                            // The deletes are tried up to ten times, half a second apart; files
+                            // still there after that are left behind.
+                            while (suppr == false && nb < 10)
                             {
                                 try
                                 {
@@ -683,6 +681,7 @@ namespace ResidentSpooler
                                 catch (Exception)
                                 {
                                     nb++;
+                                    Thread.Sleep(500);
                                 }
                             }
                             string displayName = Path.GetFileName(packedFilePath);
@@ -742,10 +741,10 @@ namespace ResidentSpooler
                 if (!si.EnvironmentVariables.ContainsKey(key))
                     si.EnvironmentVariables.Add(key, (string)de.Value);
             }
-            Process p = System.Diagnostics.Process.Start(si);
-            // Blocks the processing thread until the driver finishes, so documents are handled one
-            // at a time.
-            p.WaitForExit();
+            using (Process p = System.Diagnostics.Process.Start(si))
+                // Blocks the processing thread until the driver finishes, so documents are handled
+                // one at a time.
+                p.WaitForExit();
         }
 
         /// <summary>
@@ -1063,9 +1062,7 @@ namespace ResidentSpooler
                         try
                         {
                             FileInfo fi = new FileInfo(file);
-                            // The UTC write time is compared with local time, so the age limit can
-                            // shift by the UTC offset.
-                            if (fi.LastWriteTimeUtc < DateTime.Now.AddDays(-3))
+                            if (fi.LastWriteTimeUtc < DateTime.UtcNow.AddDays(-3))
                                 File.Delete(file);
                         }
                         catch (Exception)
@@ -1136,9 +1133,10 @@ namespace ResidentSpooler
                 if (elt != null && elt.Name == "country")
                 {
                     // l'encoding du fichier xml est forcé sur iso-8859-15, pour éviter les problèmes d'accents. il est nécessaire de reconvertir
-                    string sName = System.Text.Encoding.ASCII.GetString(System.Text.Encoding.GetEncoding(1251).GetBytes(elt.Attributes["name"].Value));
-                    // A duplicate country name throws and aborts the load.
-                    m_countries.Add(sName,elt.Attributes["code"].Value);
+                    // The accents are dropped ("RÉUNION" gives "REUNION"); a name met twice keeps
+                    // its last code.
+                    string sName = Regex.Replace(elt.Attributes["name"].Value.Normalize(NormalizationForm.FormD), @"\p{Mn}", "");
+                    m_countries[sName] = elt.Attributes["code"].Value;
                 }
             }
         }
@@ -1295,9 +1293,9 @@ namespace ResidentSpooler
 
         public void NotifyFileComplete(string file)
         {
-            // Counted on the calling thread before marshalling; the total is read and reset in
-            // _NotifyUploadQueueEmpty on the UI thread.
-            m_nbOkDocuments++;
+            // Counted atomically on the calling thread before marshalling; the total is read and
+            // reset in _NotifyUploadQueueEmpty on the UI thread.
+            Interlocked.Increment(ref m_nbOkDocuments);
             this.BeginInvoke(new _NotifyFileOperationDelegate(_NotifyFileComplete), file);
         }
 
@@ -1358,8 +1356,7 @@ namespace ResidentSpooler
             // confirmation that processing is over
             if (_fileQueue.Count == 0 && !m_processingDocument)
             {
-                int nbOk = m_nbOkDocuments;
-                m_nbOkDocuments = 0;
+                int nbOk = Interlocked.Exchange(ref m_nbOkDocuments, 0);
                 Monitor.Exit(s_instance.m_waitLock);
                 if (nbOk > 0)
                     ErrorMessage(string.Format("{0} documents transférés.", nbOk), "Transferts terminés", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -605,10 +605,9 @@ namespace ResidentSpooler
             if (pdfs.Count == 0)
                 throw new ArgumentException("Collection size must be one or more");
 
-            // With one document, the file is neither opened nor changed, and 1 is returned
-            // whatever its page count is.
+            // With one document, the file is not changed; its page count is returned.
             if (pdfs.Count == 1) //nothing needs to be done as there is only one document to concatenate
-                return 1;
+                return _NombreDePages(pdfs[0]);
 
             int nbPages = 0;
             PdfReader reader = new PdfReader(pdfs[0]);

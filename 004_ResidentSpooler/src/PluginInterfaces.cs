@@ -49,7 +49,7 @@ namespace ResidentSpooler
         //Pour une génération des méta-données, peut-être intéressant d'avoir une information de nouveau document
         void StartNewDocument();
         /// <summary>
-        /// The manager always passes false here, including when processing was cancelled.
+        /// The manager passes true when the PDF conversion failed and the document was cancelled.
         /// </summary>
         void EndDocument(bool cancelled);
         //Si le plugin renvoit true, FillData sera appelé pour chaque document indépendament

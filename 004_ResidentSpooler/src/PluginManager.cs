@@ -168,7 +168,9 @@ namespace ResidentSpooler
                     MainProgram.ShowMessageBox("La conversion pdf a échoué (manque de mémoire ?). Essayez de fermer quelques applications et recommencez",
                                                     "Erreur", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                     // The conversion failure is shown to the user and turned into a cancel, so
-                    // nothing after this point runs.
+                    // nothing after this point runs; the add-ins end the document as cancelled.
+                    foreach (IPluginInterface plugin in m_pluginList)
+                        plugin.EndDocument(true);
                     throw new PluginCancelProcessingException();
                 }
 
@@ -181,11 +183,11 @@ namespace ResidentSpooler
                     if (plugin.NeedPdfConversion())
                     {
                         DocumentInfo[] outputDocs = plugin.HandlePdfDocuments(documentInfo);
-                        // Assumes the returned array is at least as long as the input one; a file
-                        // is deleted only when the add-in replaced it at the same index.
+                        // A file is deleted only when no returned document uses it any more; the
+                        // add-in may return fewer or more documents than it received.
                         for (int i = 0; i < documentInfo.Length; i++)
                         {
-                            if (!string.Equals(documentInfo[i].documentPath, outputDocs[i].documentPath))
+                            if (!outputDocs.Any(d => string.Equals(documentInfo[i].documentPath, d.documentPath)))
                             {
                                 File.Delete(documentInfo[i].documentPath);
                             }
@@ -220,15 +222,17 @@ namespace ResidentSpooler
                     {
                         for (int iter = 0; iter < documentInfo.Length; iter++)
                         {
-                            // Each filling add-in starts again from fresh standard data, so a
-                            // later add-in overwrites what an earlier one set on the same
-                            // document.
-                            documentInfo[iter].documentData = PluginManager.FillStandardData();
-                            // Company comes from a freshly built DocumentData, which
-                            // FillStandardData never sets, so the identifier is the job number
-                            // followed by the machine name.
-                            documentInfo[iter].documentData.docInfo.IdDoc = documentInfo[iter].documentData.jobInfo.JobMsn + Go2PDFCommon.modDoc2Post.ComputerName
-                                                                            + documentInfo[iter].documentData.docInfo.Company;
+                            // The first filling add-in gets fresh standard data; later ones add to
+                            // what earlier ones set on the same document.
+                            if (documentInfo[iter].documentData == null)
+                            {
+                                documentInfo[iter].documentData = PluginManager.FillStandardData();
+                                // Company comes from a freshly built DocumentData, which
+                                // FillStandardData never sets, so the identifier is the job number
+                                // followed by the machine name.
+                                documentInfo[iter].documentData.docInfo.IdDoc = documentInfo[iter].documentData.jobInfo.JobMsn + Go2PDFCommon.modDoc2Post.ComputerName
+                                                                                + documentInfo[iter].documentData.docInfo.Company;
+                            }
                             // DocumentInfo is a struct passed by value, so changes FillData makes
                             // to the fields of its parameter are not seen in documentInfo.
                             plugin.FillData(documentInfo[iter]);
@@ -240,8 +244,7 @@ namespace ResidentSpooler
             /*On boucle sur les plugins pour leur transmettre la fin de document*/
             foreach (IPluginInterface plugin in m_pluginList)
             {
-                // Always reports a normal end; the cancel path above exits by exception without
-                // calling EndDocument.
+                // A normal end; a failed PDF conversion above has ended the document as cancelled.
                 plugin.EndDocument(false);
             }
 

@@ -7,7 +7,8 @@ namespace TestPlugins
 {
     /// <summary>
     /// Test add-in: does what plugins/mode.txt says at each document: a transfer mode to ask for,
-    /// an exception to throw (Cancel, Stopped, Analysis; Init at start), or Callback.
+    /// an exception to throw (Cancel, Stopped, Analysis; Init at start), Callback, Hold (keeps
+    /// back the PDF it gets) or Fill (sets the dates of the document's data).
     /// </summary>
     public class ModePlugin : IPluginInterface
     {
@@ -48,11 +49,16 @@ namespace TestPlugins
         }
 
         public void FinalizePlugin() { }
-        public DocumentInfo[] HandlePdfDocuments(DocumentInfo[] documents) { return documents; }
-        public bool NeedPdfConversion() { return false; }
+        public DocumentInfo[] HandlePdfDocuments(DocumentInfo[] documents) { return Mode == "Hold" ? new DocumentInfo[0] : documents; }
+        public bool NeedPdfConversion() { return Mode == "Hold"; }
         public void StartNewDocument() { }
         public void EndDocument(bool cancelled) { }
-        public bool NeedDataFilling() { return false; }
-        public void FillData(DocumentInfo documentInfo) { }
+        public bool NeedDataFilling() { return Mode == "Fill"; }
+
+        public void FillData(DocumentInfo documentInfo)
+        {
+            documentInfo.documentData.options.LatestDate = new DateTime(2027, 1, 31, 18, 0, 0);
+            documentInfo.documentData.options.ShortestDate = new DateTime(2027, 1, 15, 9, 30, 0);
+        }
     }
 }
