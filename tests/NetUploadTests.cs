@@ -99,7 +99,7 @@ namespace Tests
         /// pyftpdlib with TLS required on the control and data connections, and its own
         /// self-signed certificate.
         /// </summary>
-        static Process FtpsServer(string root, int port, out X509Certificate2 certificate)
+        internal static Process FtpsServer(string root, int port, out X509Certificate2 certificate)
         {
             string output;
             Helpers.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout " + root + "/key.pem -out " + root + "/cert.pem", null, null, out output);

@@ -82,12 +82,17 @@ namespace Tests
         {
             string root = Helpers.TempDir();
             int port = NetUploadTests.FreePort();
-            var server = NetUploadTests.Server("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p " + port + " -w -d " + root + " -u user -P secret", port);
+            System.Security.Cryptography.X509Certificates.X509Certificate2 certificate;
+            var server = NetUploadTests.FtpsServer(root, port, out certificate);
             string ftp = "[GENERAL]\nMODE=FTP\n[FTP]\nFTPADR=127.0.0.1:" + port + "\nFTPLOGIN=user\nFTPMDP=secret\nFTPDESTPATH=\n";
             try
             {
-                using (Resident r = new Resident("[customer]\nAppName=Demo\nProgressWindow=1\n[plugins]\nDriverLight=1\n", ftp))
+                using (Resident r = new Resident("[customer]\nAppName=Demo\nProgressWindow=1\n[plugins]\nDriverLight=1\n", ftp, false))
                 {
+                    // The program's user trusts the server's certificate.
+                    string output;
+                    Assert.True(Helpers.Run("cert-sync", "--user " + root + "/cert.pem", r.Home, null, out output) == 0, output);
+                    r.Start();
                     var done = Dialogs.Answer("Transferts terminés", "Return");
                     r.Drop("job.tm", Resident.Job("Lettre", Resident.Line(72, 700, "Lettre")));
 
