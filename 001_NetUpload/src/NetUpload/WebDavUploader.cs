@@ -191,12 +191,7 @@ namespace NetUpload
             #endregion get HTTP authorization header
 
             // build POST data
-            byte[] fileContents;
-            using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
-            {
-                fileContents = new byte[fileStream.Length];
-                fileStream.Read(fileContents, 0, (int)fileStream.Length);
-            }
+            byte[] fileContents = File.ReadAllBytes(filePath);
             request.Method = "PUT";
             request.ContentLength = fileContents.Length;
 
