@@ -189,8 +189,6 @@ namespace Go2PDFCommon
                                    System.Text.StringBuilder buf,
                                    int len)
         {
-            string temp = buf.ToString();
-
             return len;
         }
 
@@ -200,8 +198,6 @@ namespace Go2PDFCommon
                                    System.Text.StringBuilder buf,
                                    int len)
         {
-            string temp = buf.ToString();
-
             return len;
         }
 
@@ -231,14 +227,13 @@ namespace Go2PDFCommon
                     int rc;
 
                     // Call the Ghostscript function to create a handle to Ghostscript.
-                    IntPtr callerhandle = new IntPtr();
-                    rc = gsapi_new_instance(ref gsInstance, callerhandle);
+                    rc = gsapi_new_instance(ref gsInstance, IntPtr.Zero);
                     if (rc < 0)
                         throw new Exception("Unable to create ghostscript instance");
 
                     // Set the callbacks for stdin, stdout and stderr with a call
                     // to the Ghostscript function gsapi_set_stdio.
-                    gsdll_stdin_delegate gsdll_stdin_dgt = new gsdll_stdin_delegate(GsApi.gsdll_stdin);                    
+                    gsdll_stdin_delegate gsdll_stdin_dgt = new gsdll_stdin_delegate(gsdll_stdin);                    
                     // The delegates are held in locals and kept alive below, so they stay
                     // reachable while native code may call them, up to gsapi_exit.
                     gsdll_stdout_delegate gsdll_stdout_dgt = new gsdll_stdout_delegate(gsdll_stdout);                    

@@ -43,9 +43,9 @@ namespace Go2PDFCommon
 			viMinorXP_Seven = 1,
 			viMinorVISTA = 0,
 			viMinor2003 = 2,
-			viMinorWindows98 = 0 + 10,
-			viMinorWindowsNT351 = 50 + 1,
-			viMinorWindowsMe = 80 + 10
+			viMinorWindows98 = 10,
+			viMinorWindowsNT351 = 51,
+			viMinorWindowsMe = 90
 		}
 
 		// PlatformId Constants
@@ -120,27 +120,27 @@ namespace Go2PDFCommon
                 switch (Environment.OSVersion.Platform)
                 {
                     case PlatformID.Win32Windows:
-                        switch (Environment.OSVersion.Version.Minor)
+                        switch (Minor)
                         {
-                            case 0:
+                            case viMinorConstants.viMinorWindows95_NT4_2000:
                                 return viWinVersionConstants.viWin95;
-                            case 10:
+                            case viMinorConstants.viMinorWindows98:
                                 return viWinVersionConstants.viWin98;
-                            case 90:
+                            case viMinorConstants.viMinorWindowsMe:
                                 return viWinVersionConstants.viWinME;
                         }
                         break;
 
                     case PlatformID.Win32NT:
-                        switch (Environment.OSVersion.Version.Major)
+                        switch (Major)
                         {
-                            case 3:
+                            case viMajorConstants.viMajorWindowsNT351:
                                 return viWinVersionConstants.viWinNT351;
 
-                            case 4:
+                            case viMajorConstants.viMajorWindows9x_NT4:
                                 return viWinVersionConstants.viWinNT4;
 
-                            case 5:
+                            case viMajorConstants.viMajorWindows2000_XP:
                                 if (Minor == viMinorConstants.viMinor2003)
                                     return viWinVersionConstants.viWin2003;
                                 else if (Minor == viMinorConstants.viMinorXP_Seven)
@@ -150,7 +150,7 @@ namespace Go2PDFCommon
                                 else
                                     return viWinVersionConstants.viWinUnknown;
 
-                            case 6:
+                            case viMajorConstants.viMajorWindows2000_VISTA:
                                 if (Minor == viMinorConstants.viMinorWindows95_NT4_2000)
                                     return viWinVersionConstants.viWinVISTA;
                                 else if (Minor == viMinorConstants.viMinorXP_Seven)

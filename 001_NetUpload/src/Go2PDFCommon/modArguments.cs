@@ -55,19 +55,19 @@ namespace Go2PDFCommon
         /// <summary>
         /// Commands the switch.
         /// </summary>
-        /// <param name="Switch_Renamed">The switch_ renamed.</param>
+        /// <param name="switchName">The switch name.</param>
         /// <param name="ReducedQuotes">if set to <c>true</c> [reduced quotes].</param>
         /// <returns></returns>
-        public static string CommandSwitch(string Switch_Renamed, bool ReducedQuotes)
+        public static string CommandSwitch(string switchName, bool ReducedQuotes)
         {
             _GetArguments();
             foreach (string str in _arguments)
             {
                 if ((str.StartsWith("-")) || (str.StartsWith("/")))
                 {
-                    if (str.IndexOf(Switch_Renamed, StringComparison.InvariantCultureIgnoreCase) == 1)
+                    if (str.IndexOf(switchName, StringComparison.InvariantCultureIgnoreCase) == 1)
                     {
-                        int index = Switch_Renamed.Length + 1;
+                        int index = switchName.Length + 1;
                         if (index < str.Length)
                         {
                             if (ReducedQuotes)

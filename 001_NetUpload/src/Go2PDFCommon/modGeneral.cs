@@ -15,7 +15,7 @@ namespace Go2PDFCommon {
     /// </summary>
     public static string GetTempPath() {
       string path;
-      if ((int)ModVersionInfo.Major > 4)
+      if (ModVersionInfo.Major > ModVersionInfo.viMajorConstants.viMajorWindows9x_NT4)
         path = GetMyLocalAppData();
       else
         path = GetMyAppData();
@@ -51,7 +51,7 @@ namespace Go2PDFCommon {
       if (hr == Win32.SE_ERR_NOASSOC) {
         System.Text.StringBuilder winsysdir = new System.Text.StringBuilder(Win32.MAX_PATH);
 
-        hr = Win32.GetSystemDirectory(winsysdir, winsysdir.Capacity);
+        Win32.GetSystemDirectory(winsysdir, winsysdir.Capacity);
         Win32.ShellExecute(hwnd, string.Empty, "RUNDLL32.EXE", "shell32.dll,OpenAs_RunDLL " + filename, winsysdir.ToString(), 5);
       }
     }
@@ -112,11 +112,8 @@ namespace Go2PDFCommon {
     }
 
     public static bool CheckPath (string pathOrFile) {
-      bool f = System.IO.File.Exists(pathOrFile);
-      bool d = System.IO.Directory.Exists(pathOrFile);
-
       // True when the path names either an existing file or an existing directory.
-      return f ? true : d;
+      return System.IO.File.Exists(pathOrFile) || System.IO.Directory.Exists(pathOrFile);
     }
 
     /// <summary>
@@ -143,10 +140,10 @@ namespace Go2PDFCommon {
       else
         cmd.WindowStyle = ProcessWindowStyle.Hidden;
 
-      using (Process proces = Process.Start(cmd)) {
+      using (Process process = Process.Start(cmd)) {
         // Blocks the calling thread until the program exits and returns its exit code.
-        proces.WaitForExit();
-        return proces.ExitCode;
+        process.WaitForExit();
+        return process.ExitCode;
       }
 
 
@@ -160,7 +157,7 @@ namespace Go2PDFCommon {
         cmd.WindowStyle = ProcessWindowStyle.Normal;
       else
         cmd.WindowStyle = ProcessWindowStyle.Hidden;
-      using (Process proces = Process.Start(cmd)) { }
+      using (Process process = Process.Start(cmd)) { }
     }
 #endregion
 
@@ -235,7 +232,7 @@ namespace Go2PDFCommon {
     public static void HTMLHelp_ShowTopic(string sTopicFile) {
 
       string chmfile = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Application.ExecutablePath), "Doc2Post.chm");
-      IntPtr test = Win32.HtmlHelp(IntPtr.Zero, chmfile , 0x0000, 0);
+      Win32.HtmlHelp(IntPtr.Zero, chmfile , 0x0000, 0);
     }
     #region Library
     ///<summary>Free a library</summary>
@@ -301,7 +298,7 @@ namespace Go2PDFCommon {
       
       // Windows versions below 6 use "Application Data", later ones "AppData", both under the
       // profile folder.
-      if ((int)ModVersionInfo.Major < 6)
+      if (ModVersionInfo.Major < ModVersionInfo.viMajorConstants.viMajorWindows2000_VISTA)
         path = System.IO.Path.Combine(path, "Application Data");
       else
         path = System.IO.Path.Combine(path, "AppData");
