@@ -24,7 +24,6 @@ namespace NetUpload
             // MADoutputfilepath in the [transfert] section of the plain install ini.
             if (string.IsNullOrEmpty(param.CopyFilePath))
             {
-                NameValueCollection config = new NameValueCollection();
                 IniFile iniFile = new IniFile();
                 using (FileStream fs = new FileStream(installFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     iniFile.ReadFrom(fs);
@@ -42,7 +41,6 @@ namespace NetUpload
         {
             if (string.IsNullOrEmpty(parameters.CopyFilePath))
             {
-                NameValueCollection config = new NameValueCollection();
                 IniFile iniFile = new IniFile();
                 using (FileStream fs = new FileStream(installFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     iniFile.ReadFrom(fs);

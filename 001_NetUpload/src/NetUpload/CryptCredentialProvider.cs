@@ -40,12 +40,12 @@ namespace NetUpload
             doc.AppendChild(rootNode);
 
 
-            string xmlData = doc.OuterXml.ToString();
+            string xmlData = doc.OuterXml;
 
-            byte[] decryptedData = Go2PDFCommon.modcryptage.Crypt_69_ToBytes(System.Text.Encoding.UTF8.GetBytes(xmlData), passPhrase);
+            byte[] encryptedData = Go2PDFCommon.modcryptage.Crypt_69_ToBytes(System.Text.Encoding.UTF8.GetBytes(xmlData), passPhrase);
 
             FileStream fs = new FileStream(filename, FileMode.Create);
-            fs.Write(decryptedData, 0, decryptedData.Length);
+            fs.Write(encryptedData, 0, encryptedData.Length);
             fs.Close();
         }
 

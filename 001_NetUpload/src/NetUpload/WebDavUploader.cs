@@ -134,7 +134,7 @@ namespace NetUpload
             string fileName = Path.GetFileName(filePath);            
             WebRequest request = WebRequest.Create(HttpsUrl(fileName));            
 
-            if (!string.IsNullOrEmpty(m_parameters.ProxyAddress) && !string.IsNullOrEmpty(m_parameters.ProxyAddress))
+            if (!string.IsNullOrEmpty(m_parameters.ProxyAddress))
             {
                 request.Proxy = new WebProxy(m_parameters.ProxyAddress, m_parameters.ProxyPort);
                 // proxy authentication
@@ -199,8 +199,6 @@ namespace NetUpload
 			ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
 			{ return errors == SslPolicyErrors.None; }  ;
 
-            request.PreAuthenticate = true;
-                       
             using (Stream requestStream = request.GetRequestStream())
                 requestStream.Write(fileContents, 0, fileContents.Length);
             

@@ -32,7 +32,7 @@ namespace NetUpload {
       }
 
       #region Proxy settings
-      if (!string.IsNullOrEmpty(parameters.ProxyAddress) && !string.IsNullOrEmpty(parameters.ProxyAddress)) {
+      if (!string.IsNullOrEmpty(parameters.ProxyAddress)) {
         m_upload.Proxy = new WebProxy(parameters.ProxyAddress, parameters.ProxyPort);
       }
       // Explicit proxy login is applied to the proxy set above; without a proxy address here it is
@@ -115,7 +115,7 @@ namespace NetUpload {
               if (options != null) {
                 foreach (string key in options.Keys) {
                   string optionValue = options[key].ToString();
-                  fileupload.SetFileOptionResponse fileOptionState = m_upload.SetFileOption(authResult.sessionId, fileState.fileId, key, optionValue);
+                  m_upload.SetFileOption(authResult.sessionId, fileState.fileId, key, optionValue);
                 }
               }
               //Send File Chunks
@@ -148,7 +148,7 @@ namespace NetUpload {
               }
 
               /////Close session
-              fileupload.CloseSessionResponse closeSession = m_upload.CloseSession(authResult.sessionId);
+              m_upload.CloseSession(authResult.sessionId);
 
               /////Exit loop
               transfertFini = true;
