@@ -105,7 +105,7 @@ namespace Installerv2
 
                 // AddMonitor returns nonzero on success; the loop below then waits up to about 10
                 // s for the monitor to appear in the list.
-                installMonitorSuccess = AddMonitor("", 2, ref monitorInfo);
+                installMonitorSuccess = AddMonitor("", PRINTER_LEVEL2, ref monitorInfo);
 
                 if (installMonitorSuccess != 0)
                 {
@@ -143,31 +143,29 @@ namespace Installerv2
                     newPortKey.SetValue("Command",
                                         Path.Combine(m_installPath, m_printerName + "spooler.exe"),
                                         RegistryValueKind.String);
-                    int nValueDwWord = 300;
                     newPortKey.SetValue("Delay",
-                                        nValueDwWord,
+                                        300,
                                         RegistryValueKind.DWord);
                     newPortKey.SetValue("Description",
                                         "Redirected Port",
                                         RegistryValueKind.String);
-                    nValueDwWord = 0;
                     newPortKey.SetValue("LogFileDebug",
-                                        nValueDwWord,
+                                        0,
                                         RegistryValueKind.DWord);
                     newPortKey.SetValue("LogFileName",
                                         string.Empty,
                                         RegistryValueKind.String);
                     newPortKey.SetValue("LogFileUse",
-                                        nValueDwWord,
+                                        0,
                                         RegistryValueKind.DWord);
                     newPortKey.SetValue("Output",
-                                        nValueDwWord,
+                                        0,
                                         RegistryValueKind.DWord);
                     newPortKey.SetValue("Printer",
                                         m_printerName,
                                         RegistryValueKind.String);
                     newPortKey.SetValue("PrintError",
-                                        nValueDwWord,
+                                        0,
                                         RegistryValueKind.DWord);
                     if (!m_runAsUser)
                         newPortKey.SetValue("RunUser",
@@ -218,11 +216,9 @@ namespace Installerv2
                 // A null environment uses the current machine's environment.
                 drivInfo.pEnvironment = null;
                 drivInfo.pHelpFile = Path.Combine(pathDriver, "PSCRIPT.HLP");
-                String sbf = Path.Combine(pathDriver, "PSCRIPT.NTF");
                 // pDependentFiles is a list of strings ending in a double null; one '\0' is added
                 // here and marshalling adds the other.
-                sbf += '\0';
-                drivInfo.pDependentFiles = sbf;
+                drivInfo.pDependentFiles = Path.Combine(pathDriver, "PSCRIPT.NTF") + '\0';
                 drivInfo.pMonitorName = m_monitorName;
                 drivInfo.pDefaultDataType = "RAW";
                 // AddPrinterDriver returns 0 on failure, which stops the installation.
@@ -240,7 +236,6 @@ namespace Installerv2
             {
                 IntPtr retPrinter;
                 PRINTER_INFO_2 printerInfo = new PRINTER_INFO_2();
-                String param;
                 
                 printerInfo.pPrinterName = m_printerName;
                 printerInfo.pDriverName = m_driverName;
@@ -264,11 +259,9 @@ namespace Installerv2
                 printerInfo.Status = 0;
                 printerInfo.UntilTime = 0;
 
-                param = "";
-
                 // An empty server name means the local machine. A handle is returned on success
                 // and closed at once.
-                retPrinter = AddPrinter(param, 2, ref printerInfo);
+                retPrinter = AddPrinter("", PRINTER_LEVEL2, ref printerInfo);
                 if (retPrinter != IntPtr.Zero)
                 {
                     ClosePrinter(retPrinter);

@@ -213,7 +213,7 @@ namespace Installerv2
         [DllImport("winspool.drv", SetLastError = true)]
         protected static extern int EnumPorts(string pName,
                                               int level,
-                                              IntPtr pPortss,
+                                              IntPtr pPorts,
                                               int cdBuf,
                                               out int bytesNeeded,
                                               out int pcReturned);
@@ -378,13 +378,13 @@ namespace Installerv2
             {
                 // The buffer holds the structures followed by the strings they point to, so it is
                 // freed only after every pName has been copied into managed strings.
-                IntPtr pPorts = Marshal.AllocHGlobal(cbNeeded);
+                IntPtr pMonitors = Marshal.AllocHGlobal(cbNeeded);
                 if (EnumMonitors("",
                               PRINTER_LEVEL1,
-                        pPorts, cbNeeded, out cbNeeded, out countMonitors) > 0)
+                        pMonitors, cbNeeded, out cbNeeded, out countMonitors) > 0)
                 {
                     MONITOR_INFO_1 monInfo = new MONITOR_INFO_1();
-                    long offset = pPorts.ToInt64();
+                    long offset = pMonitors.ToInt64();
                     int increment = Marshal.SizeOf(monInfo);
                     for (int i = 0; i < countMonitors; i++)
                     {
@@ -394,7 +394,7 @@ namespace Installerv2
                         monitors.Add(monInfo.pName);
                     }
                 }
-                Marshal.FreeHGlobal(pPorts);
+                Marshal.FreeHGlobal(pMonitors);
             }
 
             return monitors;
@@ -434,11 +434,11 @@ namespace Installerv2
 
             if (bytesNeeded > 0)
             {
-                System.IntPtr pPorts = Marshal.AllocHGlobal(bytesNeeded);
+                System.IntPtr pDrivers = Marshal.AllocHGlobal(bytesNeeded);
                 // The result of this call is not checked; countDrivers is what limits the loop.
                 EnumPrinterDrivers("", "", PRINTER_LEVEL1,
-                                  pPorts, bytesNeeded, out bytesNeeded, out countDrivers);
-                long offset = pPorts.ToInt64();
+                                  pDrivers, bytesNeeded, out bytesNeeded, out countDrivers);
+                long offset = pDrivers.ToInt64();
                 int increment = Marshal.SizeOf(driverInfo);
                 for (int i = 0; i < countDrivers; i++)
                 {
@@ -446,7 +446,7 @@ namespace Installerv2
                                                                   typeof(DRIVER_INFO_1));
                     printDrivers.Add(driverInfo.pName);
                 }
-                Marshal.FreeHGlobal(pPorts);
+                Marshal.FreeHGlobal(pDrivers);
             }
 
             return printDrivers;

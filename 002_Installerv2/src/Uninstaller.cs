@@ -63,7 +63,7 @@ namespace Installerv2
         }
 
         /// <summary>
-        /// Strating uninstallation
+        /// Starting uninstallation
         /// </summary>
         public void Uninstall()
         {
@@ -122,7 +122,6 @@ namespace Installerv2
         private void UninstallPrinter()
         {
             IntPtr hPrinter ;
-            int bReturn = 0;
             PRINTER_DEFAULTS prtDefaults;
             prtDefaults = new PRINTER_DEFAULTS();
 
@@ -137,12 +136,7 @@ namespace Installerv2
                 if (OpenPrinter(m_printerName, out hPrinter, ref prtDefaults) != 0)
                 {
                     if (hPrinter != IntPtr.Zero)
-                        bReturn = (int)DeletePrinter(hPrinter);
-                    if (bReturn == 0)
-                    {
-                        int errorCode = Marshal.GetLastWin32Error();
-                        errorCode++;
-                    }
+                        DeletePrinter(hPrinter);
                     ClosePrinter(hPrinter);
                 }
             }
