@@ -26,16 +26,11 @@ namespace MiniSpooler
             // An empty default makes a missing key yield zero copied characters, which the check
             // below maps to an empty string.
             int length = GetPrivateProfileString(ref Section, ref key, ref defaultValue, buffer, buffer.Capacity, ref fname);
-            string result;
             if (length == 0)
             {
-                result = "";
+                return "";
             }
-            else
-            {
-                result = buffer.ToString();
-            }
-            return result;
+            return buffer.ToString();
         }
 
         /// <summary>
@@ -44,16 +39,7 @@ namespace MiniSpooler
         public static bool SP_FileIni_WriteString(ref string fname, ref string Section, ref string key, ref string value)
         {
             int written = WritePrivateProfileString(ref Section, ref key, ref value, ref fname);
-            bool result;
-            if (written == 0)
-            {
-                result = false;
-            }
-            else
-            {
-                result = true;
-            }
-            return result;
+            return written != 0;
         }
     }
 }

@@ -55,15 +55,14 @@ namespace MiniSpooler
             string key;
             try
             {
-                string displayBuffer;
                 // The install folder comes from the PATHINSTALL switch and falls back to the
                 // executable's folder.
-                displayBuffer = Go2PDFCommon.modArguments.CommandSwitch("PATHINSTALL", true);
-                if (string.IsNullOrEmpty(displayBuffer))
+                string pathInstall = Go2PDFCommon.modArguments.CommandSwitch("PATHINSTALL", true);
+                if (string.IsNullOrEmpty(pathInstall))
                 {
-                    displayBuffer = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+                    pathInstall = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
                 }
-                iniFile = System.IO.Path.Combine(displayBuffer, "install.ini");
+                iniFile = System.IO.Path.Combine(pathInstall, "install.ini");
                 section = "customer";
                 key = "AppName";
                 Go2PDFCommon.modDoc2Post.AppName = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
@@ -71,28 +70,24 @@ namespace MiniSpooler
                 key = "CreationPath";
                 outputPath = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
 
-                string safemode;
                 key = "SafeMode";
-                safemode = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
-                string checkfreesizestr;
-                long checkfreesizeint;
+                string safemode = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
                 key = "MinFreeSize";
-                checkfreesizestr = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+                string minFreeSizeText = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+                long minFreeSize;
                 // A missing or non-numeric MinFreeSize becomes 100000000, compared in bytes
                 // against AvailableFreeSpace.
-                if (!long.TryParse(checkfreesizestr, out checkfreesizeint))
+                if (!long.TryParse(minFreeSizeText, out minFreeSize))
                 {
-                    checkfreesizeint = 100000000;
+                    minFreeSize = 100000000;
                 }
 
-                string checkdoublerun;
                 key = "DoubleRun";
-                checkdoublerun = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
-                string outputPathAux;
-                outputPathAux = null;
+                string doubleRun = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+                string outputPathAux = null;
                 // DoubleRun accepts "true" or "yes" in any case, or exactly "1". Any other value
                 // leaves the auxiliary path null, so no second copy is made.
-                if (string.Compare(checkdoublerun, "true", StringComparison.InvariantCultureIgnoreCase) == 0 | string.Compare(checkdoublerun, "1") == 0 | string.Compare(checkdoublerun, "yes", StringComparison.InvariantCultureIgnoreCase) == 0)
+                if (string.Compare(doubleRun, "true", StringComparison.InvariantCultureIgnoreCase) == 0 || string.Compare(doubleRun, "1") == 0 || string.Compare(doubleRun, "yes", StringComparison.InvariantCultureIgnoreCase) == 0)
                 {
                     key = "DoubleRunOutputPath";
                     outputPathAux = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
@@ -105,24 +100,22 @@ namespace MiniSpooler
 
                 // Safe mode applies only when the output path starts with a letter, so that the
                 // first character can be used as a drive name.
-                if (safemode == "1" & char.IsLetter(outputPath[0]))
+                if (safemode == "1" && char.IsLetter(outputPath[0]))
                 {
-                    System.IO.DriveInfo checkDriveSize;
-                    checkDriveSize = new System.IO.DriveInfo(outputPath[0].ToString());
+                    System.IO.DriveInfo checkDriveSize = new System.IO.DriveInfo(outputPath[0].ToString());
                     // Blocks in 10-second steps with no upper limit until the drive has at least
                     // the configured free space.
-                    while (checkDriveSize.AvailableFreeSpace < checkfreesizeint)
+                    while (checkDriveSize.AvailableFreeSpace < minFreeSize)
                     {
                         System.Threading.Thread.Sleep(10000);
                     }
                 }
 
-                string strChk;
                 key = "Binary";
-                strChk = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
+                string binary = SP_FileIni.SP_FileIni_ReadString(ref iniFile, ref section, ref key);
                 // In binary mode the stream is copied as-is, with no username substitution in the
                 // path.
-                if (strChk.Equals("true", StringComparison.InvariantCultureIgnoreCase) | strChk.Equals("yes", StringComparison.InvariantCultureIgnoreCase) | strChk.Equals("1"))
+                if (binary.Equals("true", StringComparison.InvariantCultureIgnoreCase) || binary.Equals("yes", StringComparison.InvariantCultureIgnoreCase) || binary.Equals("1"))
                 {
                     byte[] chunk = new byte[8193];
                     int nbrBytesRead = 0;
@@ -132,8 +125,7 @@ namespace MiniSpooler
                     // suffixes if the name is already taken.
                     string fileName = "outfile_" + DateTime.Now.ToString("yyyyMMddHHmmss_ffffff") + ".tm";
                     outputPath = System.IO.Path.Combine(outputPath, fileName);
-                    string displayBufferAux;
-                    displayBufferAux = null;
+                    string fileaux = null;
                     // The path is passed by reference, so outputPath ends up holding the name
                     // actually created. The delete on failure depends on that.
                     IntPtr outHandle = GetFileHandle(ref outputPath);
@@ -142,8 +134,8 @@ namespace MiniSpooler
                     {
                         if (!string.IsNullOrEmpty(outputPathAux))
                         {
-                            displayBufferAux = System.IO.Path.Combine(outputPathAux, fileName);
-                            outputAuxHandle = GetFileHandle(ref displayBufferAux);
+                            fileaux = System.IO.Path.Combine(outputPathAux, fileName);
+                            outputAuxHandle = GetFileHandle(ref fileaux);
                         }
                         nbrBytesRead = Console.OpenStandardInput().Read(chunk, 0, chunk.Length);
                         while (nbrBytesRead != 0)
@@ -152,7 +144,7 @@ namespace MiniSpooler
                             // A handle of zero or -1 means no auxiliary file was opened. The
                             // auxiliary write result is not checked, so only a failed primary
                             // write ends the copy.
-                            if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                            if (outputAuxHandle != IntPtr.Zero && outputAuxHandle.ToInt32() != INVALID_HANDLE_VALUE)
                             {
                                 WriteFile(outputAuxHandle, chunk, nbrBytesRead, ref nbrBytesWritten, IntPtr.Zero);
                             }
@@ -169,12 +161,12 @@ namespace MiniSpooler
                         // the primary handle allows FILE_SHARE_DELETE, the delete can proceed
                         // while the file is still open.
                         System.IO.File.Delete(outputPath);
-                        if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                        if (outputAuxHandle != IntPtr.Zero && outputAuxHandle.ToInt32() != INVALID_HANDLE_VALUE)
                         {
-                            System.IO.File.Delete(displayBufferAux);
+                            System.IO.File.Delete(fileaux);
                         }
                         CloseHandle(outHandle);
-                        if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                        if (outputAuxHandle != IntPtr.Zero && outputAuxHandle.ToInt32() != INVALID_HANDLE_VALUE)
                         {
                             CloseHandle(outputAuxHandle);
                         }
@@ -184,7 +176,7 @@ namespace MiniSpooler
                         throw;
                     }
                     CloseHandle(outHandle);
-                    if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                    if (outputAuxHandle != IntPtr.Zero && outputAuxHandle.ToInt32() != INVALID_HANDLE_VALUE)
                     {
                         CloseHandle(outputAuxHandle);
                     }
@@ -198,8 +190,8 @@ namespace MiniSpooler
                     // The whole 8193-byte buffer is decoded, including any bytes past
                     // nbrBytesRead. Lines are split on the first newline character only, '\r' on
                     // Windows.
-                    string dummyString = System.Text.Encoding.ASCII.GetString(chunk);
-                    string[] lines = dummyString.Split(Environment.NewLine[0]);
+                    string chunkText = System.Text.Encoding.ASCII.GetString(chunk);
+                    string[] lines = chunkText.Split(Environment.NewLine[0]);
                     // Substitution happens only when "%username%" appears after the first
                     // character of the path.
                     if (outputPath.IndexOf("%username%") > 0)
@@ -232,8 +224,7 @@ namespace MiniSpooler
                     }
                     int nbrBytesWritten = 0;
                     string fileName = "outfile_" + DateTime.Now.ToString("yyyyMMddHHmmss_ffffff") + ".tm";
-                    string fileaux;
-                    fileaux = null;
+                    string fileaux = null;
                     outputPath = System.IO.Path.Combine(outputPath, fileName);
                     IntPtr outHandle = GetFileHandle(ref outputPath);
                     IntPtr outputAuxHandle = IntPtr.Zero;
@@ -249,7 +240,7 @@ namespace MiniSpooler
                         do
                         {
                             bool success = WriteFile(outHandle, chunk, nbrBytesRead, ref nbrBytesWritten, IntPtr.Zero);
-                            if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                            if (outputAuxHandle != IntPtr.Zero && outputAuxHandle.ToInt32() != INVALID_HANDLE_VALUE)
                             {
                                 WriteFile(outputAuxHandle, chunk, nbrBytesRead, ref nbrBytesWritten, IntPtr.Zero);
                             }
@@ -260,7 +251,7 @@ namespace MiniSpooler
                             nbrBytesRead = Console.OpenStandardInput().Read(chunk, 0, chunk.Length);
                         } while (nbrBytesRead != 0);
                         CloseHandle(outHandle);
-                        if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                        if (outputAuxHandle != IntPtr.Zero && outputAuxHandle.ToInt32() != INVALID_HANDLE_VALUE)
                         {
                             CloseHandle(outputAuxHandle);
                         }
@@ -270,7 +261,7 @@ namespace MiniSpooler
                         // As in binary mode, both partial output files are removed.
                         System.IO.File.Delete(outputPath);
                         CloseHandle(outHandle);
-                        if (outputAuxHandle != IntPtr.Zero & outputAuxHandle.ToInt32() != -1)
+                        if (outputAuxHandle != IntPtr.Zero && outputAuxHandle.ToInt32() != INVALID_HANDLE_VALUE)
                         {
                             System.IO.File.Delete(fileaux);
                             CloseHandle(outputAuxHandle);
@@ -345,13 +336,13 @@ namespace MiniSpooler
         /// </summary>
         public static IntPtr GetFileHandle(ref string outFilePath)
         {
-            IntPtr outt;
+            IntPtr handle;
             do
             {
                 // Sharing read and delete lets other processes read the file, and lets this
                 // process delete it, while the handle is still open.
-                outt = CreateFile(ref outFilePath, GENERIC_WRITE, FILE_SHARE_DELETE + FILE_SHARE_READ, IntPtr.Zero, CREATE_NEW, FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
-                if (outt == IntPtr.Zero | outt.ToInt32() == -1)
+                handle = CreateFile(ref outFilePath, GENERIC_WRITE, FILE_SHARE_DELETE + FILE_SHARE_READ, IntPtr.Zero, CREATE_NEW, FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
+                if (handle == IntPtr.Zero || handle.ToInt32() == INVALID_HANDLE_VALUE)
                 {
                     int lastError = Marshal.GetLastWin32Error();
                     // Only "already exists" errors lead to a retry. Any other error is thrown at
@@ -362,8 +353,8 @@ namespace MiniSpooler
                     }
                     outFilePath = outFilePath + "_";
                 }
-            } while (outt == IntPtr.Zero | outt.ToInt32() == -1);
-            return outt;
+            } while (handle == IntPtr.Zero || handle.ToInt32() == INVALID_HANDLE_VALUE);
+            return handle;
         }
     }
 }
