@@ -23,7 +23,7 @@ namespace ResidentSpooler
 
         private ThreadUpload m_threadUpload;
 
-        // cached fro performance optimization
+        // cached for performance optimization
         private string m_doc2PostPath;
         private string m_configurationPath;
         private string m_outputDirectoryPath;    // output path of documents
@@ -418,10 +418,10 @@ namespace ResidentSpooler
                         // both the queue and this flag under the same lock, never sees an empty
                         // queue while a document is in progress.
                         s_instance.m_processingDocument = true;
-                        string s = s_instance._fileQueue.Dequeue();
+                        string filePath = s_instance._fileQueue.Dequeue();
                         // FileWatcher compares against this path so the scan does not re-enqueue
                         // the document being processed.
-                        s_instance.m_currentFile = s;
+                        s_instance.m_currentFile = filePath;
                         // The lock is released before the slow processing so producers can keep
                         // enqueueing; every branch must exit the lock exactly once.
                         Monitor.Exit(s_instance.m_waitLock);
@@ -431,10 +431,10 @@ namespace ResidentSpooler
                             // Opening with FileShare.None fails while another process still writes
                             // the file; that IOException lands in the catch below, which requeues
                             // the path.
-                            FileStream fs = File.Open(s, FileMode.Open, FileAccess.Read, FileShare.None);
+                            FileStream fs = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.None);
                          
                             fs.Close();
-                            s_instance.GererFluxStandard(s);
+                            s_instance.GererFluxStandard(filePath);
                         }
                         catch (FileNotFoundException)
                         {
@@ -444,7 +444,7 @@ namespace ResidentSpooler
                         {
                             // FileSystemWatcher also reports created subdirectories; opening them
                             // as files throws, and they are dropped here rather than requeued.
-                            if (Directory.Exists(s))
+                            if (Directory.Exists(filePath))
                             {
                                 // Nothing to do. This is a directory, it is not part of the process
                             }
@@ -454,8 +454,8 @@ namespace ResidentSpooler
                                 // wait some seconds
                                 Monitor.Enter(s_instance.m_waitLock);
 
-                                if (!s_instance._fileQueue.Contains(s))
-                                    s_instance._fileQueue.Enqueue(s);
+                                if (!s_instance._fileQueue.Contains(filePath))
+                                    s_instance._fileQueue.Enqueue(filePath);
 
                                 Monitor.PulseAll(s_instance.m_waitLock);
                                 Monitor.Exit(s_instance.m_waitLock);
@@ -479,10 +479,9 @@ namespace ResidentSpooler
                 }
                 catch (Exception e)
                 {
-                    string message = e.Message;
                     // This thread has no UI; the message is marshalled to the form thread, and
                     // with wait true the loop stalls until the box is dismissed.
-                    MainProgram.ShowMessageBox(message, "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MainProgram.ShowMessageBox(e.Message, "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     LogError(e);
                 }
             }
@@ -1306,7 +1305,7 @@ namespace ResidentSpooler
 
         public void NotifyFileError(string file)
         {
-            this.BeginInvoke(new _NotifyFileOperationDelegate(_NotifiyFileError), file);
+            this.BeginInvoke(new _NotifyFileOperationDelegate(_NotifyFileError), file);
         }
 
         public void NotifyUploadQueueEmpty()
@@ -1366,7 +1365,7 @@ namespace ResidentSpooler
                 Monitor.Exit(s_instance.m_waitLock);
         }
 
-        private void _NotifiyFileError(string file)
+        private void _NotifyFileError(string file)
         {
             string filename = Path.GetFileName(file);
             for (int i = 0; i < m_filelist.Items.Count; i++)
@@ -1398,12 +1397,12 @@ namespace ResidentSpooler
 
         #region Log
 
-        private delegate void LogErrorAsync(Exception e);
+        private delegate void LogErrorDelegate(Exception e);
         public static void LogError(Exception e)
         {
             // Invoke blocks the caller until the log entry is written on the UI thread, which
             // keeps file appends from different threads from interleaving.
-            s_instance.Invoke(new LogErrorAsync(_LogError), e);
+            s_instance.Invoke(new LogErrorDelegate(_LogError), e);
         }
 
         /// <summary>
@@ -1457,9 +1456,9 @@ namespace ResidentSpooler
 
         #endregion
 
-        public object ShowWindow(Delegate sp, params object[] args)
+        public object ShowWindow(Delegate d, params object[] args)
         {
-            return this.Invoke(sp, args);
+            return this.Invoke(d, args);
         }
 
         [DllImport("User32.dll")]
@@ -1502,18 +1501,18 @@ namespace ResidentSpooler
 
 
                 // Thread awake at each file created event, processing file if any
-                Thread thread = new Thread(new ThreadStart(FileWatcher));
-                Thread thread2 = new Thread(new ThreadStart(ThreadTraitementDocuments));
-                Thread thread3 = new Thread(new ThreadStart(m.m_threadUpload.Start));
+                Thread watcherThread = new Thread(new ThreadStart(FileWatcher));
+                Thread processingThread = new Thread(new ThreadStart(ThreadTraitementDocuments));
+                Thread uploadThread = new Thread(new ThreadStart(m.m_threadUpload.Start));
 
                 // Thread are background to avoid waiting for shutdown
-                thread.IsBackground = true;
-                thread2.IsBackground = true;
-                thread3.IsBackground = true;
+                watcherThread.IsBackground = true;
+                processingThread.IsBackground = true;
+                uploadThread.IsBackground = true;
 
-                thread.Start();
-                thread2.Start();
-                thread3.Start();
+                watcherThread.Start();
+                processingThread.Start();
+                uploadThread.Start();
                                 
                 // Gestion de reprises de transfert
                 if (m.m_reprises)
@@ -1535,9 +1534,9 @@ namespace ResidentSpooler
                 // Application.Run returns only after Application.Exit, which FileWatcher calls
                 // once no monitored process is left in this session; the worker threads are then
                 // aborted before the process ends.
-                thread.Abort();
-                thread2.Abort();
-                thread3.Abort();
+                watcherThread.Abort();
+                processingThread.Abort();
+                uploadThread.Abort();
             }
 
             catch (PluginInitializationException)

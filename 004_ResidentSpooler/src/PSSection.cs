@@ -46,7 +46,6 @@ namespace ResidentSpooler
 			else
 			{
 				StringCollection lines = new StringCollection();
-				string[] temp;
 
 				int current_page = pageStart;
 				// This is the bottom edge of the box in page coordinates. It may be negative when
@@ -69,16 +68,14 @@ namespace ResidentSpooler
 				    // Each page before the last one contributes the slice from the footer up to
 				    // the current stop.
 				    currentBox = new PSExtractor.BoundingBox(current_page, x, _extractor.HeightFooter, box.width, current_stop - _extractor.HeightFooter);
-					temp = _extractor.GetTextInBox(currentBox);
-					lines.AddRange(temp);
+					lines.AddRange(_extractor.GetTextInBox(currentBox));
 					y += Extractor.PageSizeY - Extractor.HeightFooter - Extractor.HeightHeader;
                     // On every page after the first, text begins just under the header.
                     current_stop = Extractor.PageSizeY - Extractor.HeightHeader;
 					current_page++;
 				}				
 				PSExtractor.BoundingBox b = new PSExtractor.BoundingBox(current_page, x, y, box.width, current_stop - y);
-				temp = _extractor.GetTextInBox(b);
-				lines.AddRange(temp);
+				lines.AddRange(_extractor.GetTextInBox(b));
 
 				string[] results = new string[lines.Count];
 				lines.CopyTo(results, 0);
@@ -128,7 +125,7 @@ namespace ResidentSpooler
             {
                 if (current_page == pageEnd)
                 {
-                    return total += _extractor.NbOccurrencesInBox(new PSExtractor.BoundingBox(current_page, 0, positionYEnd, Extractor.PageSizeX, current_stop - positionYEnd), text, comparison);
+                    return total + _extractor.NbOccurrencesInBox(new PSExtractor.BoundingBox(current_page, 0, positionYEnd, Extractor.PageSizeX, current_stop - positionYEnd), text, comparison);
                 }
                 else
                 {

@@ -327,7 +327,7 @@ namespace ResidentSpooler
                         else
                             writer.AddPage(page);
                     }
-                    else if (group)
+                    else
                     {
                         // Grouped: the whole range is repeated as a block. The same example gives
                         // 1,2,3,4,5,3,4,5,6… The block is only written when the loop reaches
@@ -444,8 +444,7 @@ namespace ResidentSpooler
         {
             PdfManipulateur pdf = new PdfManipulateur(documentPath);
             pdf.SurchargerPaveAdresse(adresse, position);
-            String retS = pdf.End();
-            ReplaceFile(retS, documentPath);
+            ReplaceFile(pdf.End(), documentPath);
         }
 
         public static void SurchargerPaveAdresse(string documentPath, string[] adresse, PositionPaveAdresse position)
@@ -476,8 +475,7 @@ namespace ResidentSpooler
         {
             PdfManipulateur pdf = new PdfManipulateur(documentPath);
             pdf.BlanchirPosition(page, x, y, w, h);
-            string p = pdf.End();
-            ReplaceFile(p, documentPath);
+            ReplaceFile(pdf.End(), documentPath);
         }
 
         public static void BlanchirPosition(string documentPath, int page, float x, float y, float w, float h)
@@ -701,8 +699,7 @@ namespace ResidentSpooler
         {
             PdfManipulateur pdf = new PdfManipulateur(documentPath);
             pdf.ImageTag(pageNumber, xPos, yPos, height, width, imagePath);
-            String retS = pdf.End();
-            ReplaceFile(retS, documentPath);
+            ReplaceFile(pdf.End(), documentPath);
         }
 
         /// <summary>
@@ -879,8 +876,7 @@ namespace ResidentSpooler
         {
             PdfManipulateur pdf = new PdfManipulateur(documentPath);
             pdf.EcrireParagraphe(pageNumber, xPos, yPos, height, width, text);
-            String retS = pdf.End();
-            ReplaceFile(retS, documentPath);
+            ReplaceFile(pdf.End(), documentPath);
         }
 
         public static void DrawLine(string documentPath, int pageNumber, float xPos, float yPos, float urx, float ury, string color)
@@ -904,8 +900,7 @@ namespace ResidentSpooler
         {
             PdfManipulateur pdf = new PdfManipulateur(documentPath);
             pdf.DrawLine(pageNumber, xPos, yPos, urx, ury, color);
-            String retS = pdf.End();
-            ReplaceFile(retS, documentPath);
+            ReplaceFile(pdf.End(), documentPath);
         }
 
         public static void DrawBox(string documentPath, int pageNumber, float xPos, float yPos, float w, float h, string color, string fillColor)
@@ -929,8 +924,7 @@ namespace ResidentSpooler
         {
             PdfManipulateur pdf = new PdfManipulateur(documentPath);
             pdf.DrawBox(pageNumber, xPos, yPos, w, h, color, fillColor);
-            String retS = pdf.End();
-            ReplaceFile(retS, documentPath);
+            ReplaceFile(pdf.End(), documentPath);
         }
 
         /// <summary>
@@ -1056,9 +1050,9 @@ namespace ResidentSpooler
         /// up to three times, with one second between tries, and the third failure is rethrown.
         /// When both paths are equal, nothing is done.
         /// </summary>
-        private static void ReplaceFile(string ret, string documentPath)
+        private static void ReplaceFile(string tempFilePath, string documentPath)
         {
-            if (ret != documentPath)
+            if (tempFilePath != documentPath)
             {
 
                 File.Delete(documentPath);
@@ -1070,7 +1064,7 @@ namespace ResidentSpooler
                 {
                     try
                     {
-                        File.Move(ret, documentPath);
+                        File.Move(tempFilePath, documentPath);
                         ok = true;
                     }
                     catch (Exception)
@@ -1081,7 +1075,7 @@ namespace ResidentSpooler
                             throw;
                     }//catch
                 }//while
-            }//if ret!=documentPath
+            }//if tempFilePath!=documentPath
         }
 
         /// <summary>
