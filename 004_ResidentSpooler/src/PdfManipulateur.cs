@@ -737,8 +737,8 @@ namespace ResidentSpooler
         {
             string newDocPath = GetNewFileName(documentPath);
 
-            int IZone1 = 0;
-            int IZone2 = 0;
+            int firstPage = 0;
+            int lastPage = 0;
 
             // With both bounds at 0, the file is copied byte for byte and never parsed.
             if (minPage == 0 && maxPage == 0)
@@ -749,21 +749,21 @@ namespace ResidentSpooler
                 try
                 {
                     // The same bound rules as _DupliquerPageEx. Positive is absolute, 0 is first
-                    // or last, and negative counts from the end. Only pages from IZone1 to IZone2
+                    // or last, and negative counts from the end. Only pages from firstPage to lastPage
                     // are copied to the new file. The source file is left unchanged.
                     if (minPage > 0)
-                        IZone1 = minPage;
+                        firstPage = minPage;
                     else if (minPage == 0)
-                        IZone1 = 1;
+                        firstPage = 1;
                     else
-                        IZone1 = reader.NumberOfPages + minPage + 1;
+                        firstPage = reader.NumberOfPages + minPage + 1;
 
                     if (maxPage > 0)
-                        IZone2 = maxPage;
+                        lastPage = maxPage;
                     else if (maxPage == 0)
-                        IZone2 = reader.NumberOfPages;
+                        lastPage = reader.NumberOfPages;
                     else
-                        IZone2 = reader.NumberOfPages + maxPage + 1;
+                        lastPage = reader.NumberOfPages + maxPage + 1;
 
                     Document document = new Document(reader.GetPageSizeWithRotation(1));
                     PdfCopy writer = new PdfCopy(document,
@@ -772,7 +772,7 @@ namespace ResidentSpooler
 
                     PdfImportedPage page;
 
-                    for (int i = IZone1; i <= IZone2; i++)
+                    for (int i = firstPage; i <= lastPage; i++)
                     {
                         page = writer.GetImportedPage(reader, i);
                         writer.AddPage(page);
