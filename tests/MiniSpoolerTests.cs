@@ -79,8 +79,9 @@ namespace Tests
         {
             string dir = Helpers.TempDir();
             byte[] job = Encoding.ASCII.GetBytes("%!PS\n%%For: ../evil\nshowpage\n");
-            Spool(dir, "[customer]\nAppName=Demo\nCreationPath=" + dir + "/out/%username%\nLogFilePath=" + dir + "/spool.log\n", job, dir);
+            int code = Spool(dir, "[customer]\nAppName=Demo\nCreationPath=" + dir + "/out/%username%\nLogFilePath=" + dir + "/spool.log\n", job, dir);
 
+            Assert.NotEqual(0, code);
             Assert.Contains("invalid user name", File.ReadAllText(Path.Combine(dir, "spool.log")));
             Assert.False(Directory.Exists(Path.Combine(dir, "evil")));
         }
