@@ -66,5 +66,16 @@ namespace Tests
                 return Wait(title, false, true, 10000);
             });
         }
+
+        /// <summary>
+        /// Pumps the calling thread's messages until the answer ends, so that a dialog this thread
+        /// showed can finish closing; returns the answer's result.
+        /// </summary>
+        public static bool AnsweredWhilePumping(Task<bool> answer)
+        {
+            while (!answer.IsCompleted)
+                System.Windows.Forms.Application.DoEvents();
+            return answer.Result;
+        }
     }
 }

@@ -131,9 +131,7 @@ namespace Tests
 
                 System.Threading.Tasks.Task<bool> typist = Dialogs.Answer("Authentification", "user", "Tab", "secret", "Return");
                 uploader.UploadFile(doc);
-                while (!typist.IsCompleted)
-                    System.Windows.Forms.Application.DoEvents();
-                Assert.True(typist.Result);
+                Assert.True(Dialogs.AnsweredWhilePumping(typist));
 
                 Assert.Equal(File.ReadAllBytes(doc), File.ReadAllBytes(Path.Combine(root, "in", "doc.lgd")));
             }
@@ -180,18 +178,14 @@ namespace Tests
                 string other = Document(dir, "other.lgd");
                 System.Threading.Tasks.Task<bool> typist = Dialogs.Answer("Authentification", "Tab", "secret", "Return");
                 UploaderFactory.GetUploader(Settings(dir, string.Format(settings, "wrong"), out installIni), installIni).UploadFile(other);
-                while (!typist.IsCompleted)
-                    System.Windows.Forms.Application.DoEvents();
-                Assert.True(typist.Result);
+                Assert.True(Dialogs.AnsweredWhilePumping(typist));
                 Assert.Equal(File.ReadAllBytes(other), File.ReadAllBytes(Path.Combine(root, "www", "dav", "other.lgd")));
 
                 string third = Document(dir, "third.lgd");
                 IFileUploader refused = UploaderFactory.GetUploader(Settings(dir, string.Format(settings, "wrong"), out installIni), installIni);
                 typist = Dialogs.Answer("Authentification", "Escape");
                 Assert.Throws<CancelUploadException>(() => refused.UploadFile(third));
-                while (!typist.IsCompleted)
-                    System.Windows.Forms.Application.DoEvents();
-                Assert.True(typist.Result);
+                Assert.True(Dialogs.AnsweredWhilePumping(typist));
                 Assert.False(File.Exists(Path.Combine(root, "www", "dav", "third.lgd")));
             }
             finally
@@ -228,9 +222,7 @@ namespace Tests
                 first.setProgramDefinition(definition);
                 System.Threading.Tasks.Task<bool> typist = Dialogs.Answer("Authentification", "user", "Tab", "s3cret", "Return");
                 first.RetrieveData(false);
-                while (!typist.IsCompleted)
-                    System.Windows.Forms.Application.DoEvents();
-                Assert.True(typist.Result);
+                Assert.True(Dialogs.AnsweredWhilePumping(typist));
                 Assert.Equal("user", first.GetLogin());
                 Assert.True(modcryptage.IsCrypted(Path.Combine(definition.LocalAppPath, "ucp-cfg.cry")));
 
