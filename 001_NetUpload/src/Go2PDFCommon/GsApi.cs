@@ -224,10 +224,8 @@ namespace Go2PDFCommon
                 try
                 {
   
-                    int rc;
-
                     // Call the Ghostscript function to create a handle to Ghostscript.
-                    rc = gsapi_new_instance(ref gsInstance, IntPtr.Zero);
+                    int rc = gsapi_new_instance(ref gsInstance, IntPtr.Zero);
                     if (rc < 0)
                         throw new Exception("Unable to create ghostscript instance");
 
@@ -238,10 +236,10 @@ namespace Go2PDFCommon
                     // reachable while native code may call them, up to gsapi_exit.
                     gsdll_stdout_delegate gsdll_stdout_dgt = new gsdll_stdout_delegate(gsdll_stdout);                    
                     gsdll_stderr_delegate gsdll_stderr_dgt = new gsdll_stderr_delegate(gsdll_stderr);
-                    rc = gsapi_set_stdio(gsInstance,
-                                        gsdll_stdin_dgt,
-                                        gsdll_stdout_dgt,
-                                        gsdll_stderr_dgt);
+                    gsapi_set_stdio(gsInstance,
+                                   gsdll_stdin_dgt,
+                                   gsdll_stdout_dgt,
+                                   gsdll_stderr_dgt);
 
                     // Call the Ghostscript function to initialize Ghostscript.
                     rc = gsapi_init_with_args(gsInstance,
