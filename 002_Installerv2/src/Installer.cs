@@ -128,15 +128,15 @@ namespace Installerv2
         {
             if (!IsPrinterPortInstalled())
             {
-                RegistryKey portsRegKey =
+                RegistryKey monitorsRegKey =
                     Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Control\Print\Monitors", true);
 
-                if (portsRegKey != null)
+                if (monitorsRegKey != null)
                 {
                     // The port is made by writing the monitor's Ports subkey directly, not through
                     // an API call; the monitor reads it after the spooler restart in Install.
-                    RegistryKey newPortKey = portsRegKey.CreateSubKey(m_monitorName + @"\Ports\" + m_portName);
-                    portsRegKey.Close();
+                    RegistryKey newPortKey = monitorsRegKey.CreateSubKey(m_monitorName + @"\Ports\" + m_portName);
+                    monitorsRegKey.Close();
 
                     // Each print job is piped to "<printer>spooler.exe" in the install path, for
                     // example "Xspooler.exe" for base name "X".

@@ -122,8 +122,7 @@ namespace Installerv2
         private void UninstallPrinter()
         {
             IntPtr hPrinter ;
-            PRINTER_DEFAULTS prtDefaults;
-            prtDefaults = new PRINTER_DEFAULTS();
+            PRINTER_DEFAULTS prtDefaults = new PRINTER_DEFAULTS();
 
             if (IsPrinterInstalled(m_printerName))
             {
@@ -149,19 +148,19 @@ namespace Installerv2
         {
             if (IsPrinterPortInstalled())
             {
-                RegistryKey portsRegKey =
+                RegistryKey monitorsRegKey =
                     Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Control\Print\Monitors", true);
 
-                if (portsRegKey != null)
+                if (monitorsRegKey != null)
                 {
                     // CreateSubKey opens the Ports key, creating it if it is missing; DeleteSubKey
                     // throws if the port key is absent, for instance when the port is listed by
                     // the spooler but was never created in the registry.
-                    RegistryKey newPortKey = portsRegKey.CreateSubKey(m_monitorName + @"\Ports");
-                    newPortKey.DeleteSubKey(m_portName);
-                    newPortKey.Close();
+                    RegistryKey monitorPortsKey = monitorsRegKey.CreateSubKey(m_monitorName + @"\Ports");
+                    monitorPortsKey.DeleteSubKey(m_portName);
+                    monitorPortsKey.Close();
 
-                    portsRegKey.Close();
+                    monitorsRegKey.Close();
                 }
                 GetAvailablePorts();
             }
