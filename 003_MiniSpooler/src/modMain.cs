@@ -305,7 +305,7 @@ namespace MiniSpooler
                         System.IO.StreamWriter logWriter = new System.IO.StreamWriter(logStream);
                         // Each entry is a UTC timestamp followed by the full exception text. Any
                         // failure while logging is ignored.
-                        logWriter.WriteLine(Microsoft.VisualBasic.CompilerServices.Conversions.ToString(DateTime.Now.ToUniversalTime()) + " " + ex.ToString());
+                        logWriter.WriteLine(DateTime.Now.ToUniversalTime().ToString() + " " + ex.ToString());
                         logWriter.Close();
                         logStream.Close();
                     }
